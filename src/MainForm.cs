@@ -2111,8 +2111,22 @@ namespace FTSWTool
 			shortCutKeyListView!.Items[row].SubItems[2].Text = shortCutKeyString;
 		}
 
+		/// <summary>
+		/// The radio panels lie over the rows, so each takes its row's background: the selection
+		/// colour while its row is selected for edit, the list's colour otherwise.
+		/// </summary>
 		private void ResetRadioButtonBackColorInShortCutKeyListView()
 		{
+			for (int i = 0; i < listViewRadioButtonPanel.Length; i++) {
+				if (listViewRadioButtonPanel[i] == null) {
+					continue;
+				}
+				Color backColor = shortCutKeyListView!.BackColor;
+				if (i == editListViewRow) {
+					backColor = SystemColors.Highlight;
+				}
+				listViewRadioButtonPanel[i]!.BackColor = backColor;
+			}
 		}
 
 		private void ResetOperationModeComboBox()

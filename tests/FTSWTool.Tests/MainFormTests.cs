@@ -1,0 +1,164 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+using static FTSWTool.Tests.TestEnvironment;
+
+namespace FTSWTool.Tests
+{
+    /// <summary>
+    /// The main window run as the program runs it, driven with real X input.
+    /// </summary>
+    public class MainFormTests
+    {
+        const uint KEY_ESCAPE = 9, KEY_CTRL_L = 37, KEY_A = 38, KEY_SHIFT_L = 50, KEY_CTRL_R = 105;
+
+        const string RS31H_PEDAL = "RS31H\nserial 31000001\nusb-mode 0x18\n"
+            + "pedal 0 page 0x07 type 0x01 modifier 0x01 keys 0x04\n"
+            + "pedal 1 page 0x07 type 0x02 modifier 0x00 keys 0x28\n"
+            + "pedal 2 page 0x0C type 0x01 modifier 0x00 keys 0xE9 0x00\n"
+            + "pedal 3 page 0x07 type 0x00 modifier 0x03 keys 0x3A\n";
+
+        static MainForm Open()
+        {
+            MainForm form = new MainForm();
+            form.Show();
+            Pump(500);
+            return form;
+        }
+
+        static void SelectRow(MainForm form, int row)
+        {
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            Rectangle bounds = list.Items[row].SubItems[2].Bounds;
+            Click(list, new Point(bounds.X + 20, bounds.Y + bounds.Height / 2));
+        }
+
+        [Fact]
+        public void WithoutPedal_ListsEveryModelAndTheDefaultTemplate()
+        {
+            PlugPedals();
+            Settings.GetInstance().lastSelectedDevice = "RS27H";
+            MainForm form = Open();
+
+            ComboBox devices = Find<ComboBox>(form, "deviceComboBox");
+            Assert.Equal(new object[] { "RS27H", "RS28H", "RS31H" }, devices.Items.Cast());
+            Assert.Equal("Default template", Find<ComboBox>(form, "targetComboBox").Text);
+            Assert.Equal(3, Find<ListView>(form, "shortCutKeyListView").Items.Count);
+            Assert.False(Find<Button>(form, "transferButton").Enabled);
+            form.Close();
+        }
+
+        [Fact]
+        public void PedalShortcutIsEditedByKeysAndTransferred()
+        {
+            string folder = PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            Assert.Equal("31000001", Find<TextBox>(form, "serialNumTextBox").Text);
+            Assert.Equal(4, list.Items.Count);
+            Assert.Equal("[Ctrl]+[A]", list.Items[0].SubItems[2].Text);
+            Assert.Equal("[Volume Up]", list.Items[1].SubItems[2].Text);
+
+            SelectRow(form, 0);
+            PressKeys(KEY_CTRL_L, KEY_SHIFT_L, KEY_A);
+            Assert.Equal("[Ctrl]+[Shift]+[A]", list.Items[0].SubItems[2].Text);
+            Assert.Equal("Current device *", Find<ComboBox>(form, "targetComboBox").Text);
+
+            Button transfer = Find<Button>(form, "transferButton");
+            Click(transfer, new Point(transfer.Width / 2, transfer.Height / 2));
+            Assert.Contains("pedal 0 page 0x07 type 0x01 modifier 0x03 keys 0x04", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
+            Assert.Equal("Current device", Find<ComboBox>(form, "targetComboBox").Text);
+            form.Close();
+        }
+
+        [Fact]
+        public void RowClearButtonEmptiesTheRow()
+        {
+            PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            SelectRow(form, 0);
+            Rectangle bounds = list.Items[0].Bounds;
+            Click(list, new Point(10, bounds.Y + bounds.Height / 2));
+
+            Assert.Equal(string.Empty, list.Items[0].SubItems[2].Text);
+            Assert.Equal("Current device *", Find<ComboBox>(form, "targetComboBox").Text);
+            Find<Button>(form, "transferButton").PerformClick();
+            form.Close();
+        }
+
+        [Fact]
+        public void TestTabLogsOnlyPressesThatAPedalSends()
+        {
+            PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            Find<TabControl>(form, "mainTabControl").SelectedIndex = 1;
+            TextBox log = Find<TextBox>(form, "logTextBox");
+            Click(log, new Point(20, 20));
+
+            PressKeys(KEY_CTRL_L, KEY_A);
+            PressKeys(KEY_CTRL_R, KEY_SHIFT_L);
+            string[] lines = log.Text.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Single(lines);
+            Assert.Matches(@"^\d{4}/\d{2}/\d{2} \d{2}:\d{2}:\d{2}\.\d{2}: \[Ctrl\]\+\[A\]$", lines[0]);
+            form.Close();
+        }
+
+        [Fact]
+        public void UnpluggedPedalGoesAndComesBack()
+        {
+            string folder = PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            string pedalFile = Path.Combine(folder, "pedal0.txt");
+            string pulledOut = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.Move(pedalFile, pulledOut);
+            Pump(1200);
+            Assert.Equal(3, Find<ComboBox>(form, "deviceComboBox").Items.Count);
+            Assert.Equal(string.Empty, Find<TextBox>(form, "serialNumTextBox").Text);
+
+            File.Move(pulledOut, pedalFile);
+            Pump(1500);
+            Assert.Equal("31000001", Find<TextBox>(form, "serialNumTextBox").Text);
+            form.Close();
+        }
+
+        [Fact]
+        public void WritingModeWritesTheTemplateToAPedalConnectedLater()
+        {
+            string folder = PlugPedals();
+            Settings.GetInstance().writingModeMsg = 0;
+            Settings.GetInstance().lastSelectedDevice = "RS31H";
+            KeyDown(KEY_ESCAPE);
+            MainForm form;
+            try
+            {
+                form = Open();
+            }
+            finally
+            {
+                KeyUp(KEY_ESCAPE);
+            }
+            Assert.False(Find<Button>(form, "transferButton").Visible);
+            Assert.Equal("RS31H", Find<ComboBox>(form, "deviceComboBox").Text);
+
+            File.WriteAllText(Path.Combine(folder, "pedal0.txt"), RS31H_PEDAL);
+            Pump(2000);
+            string written = File.ReadAllText(Path.Combine(folder, "pedal0.txt"));
+            Assert.Contains("pedal 0 page 0x07 type 0x01 modifier 0x00 keys\n", written.Replace("\r", ""));
+            Assert.Contains("usb-mode 0x18", written);
+            form.Close();
+        }
+    }
+
+    static class ItemsExtension
+    {
+        public static object[] Cast(this ComboBox.ObjectCollection items)
+        {
+            object[] array = new object[items.Count];
+            items.CopyTo(array, 0);
+            return array;
+        }
+    }
+}

@@ -1818,12 +1818,12 @@ namespace FTSWTool
 				newTitle += EDITEDMARK;
 			}
 			// ComboBox items cannot be renamed, so the entry is replaced by inserting the new text
-			// and removing the old one at the same index, then re-selecting it with the handler
-			// muted.
+			// and removing the old one at the same index, then re-selecting it, all with the
+			// handler muted (Mono clears the selection when the selected item is removed).
 			if (newTitle != targetComboBox!.Text) {
+				ignoreTargetComboBoxSelectedIndexChanged = true;
 				targetComboBox!.Items.Insert(sel, newTitle);
 				targetComboBox!.Items.RemoveAt(sel + 1);
-				ignoreTargetComboBoxSelectedIndexChanged = true;
 				targetComboBox!.SelectedIndex = sel;
 				ignoreTargetComboBoxSelectedIndexChanged = false;
 			}
@@ -1856,8 +1856,9 @@ namespace FTSWTool
 				return;
 			}
 			// Every entry is replaced by its unmarked text at the same index. The earlier
-			// selection is then restored with the handler muted, since replacing entries can
-			// change the selection.
+			// selection is then restored. The handler is muted throughout, since replacing entries
+			// can change the selection.
+			ignoreTargetComboBoxSelectedIndexChanged = true;
 			for (int ix = 0; ix < targetComboBox.Items.Count; ix++) {
 				string title = (string)targetComboBox.Items[ix];
 				int jx = title.IndexOf(EDITEDMARK);
@@ -1867,7 +1868,6 @@ namespace FTSWTool
 				targetComboBox!.Items.Insert(ix, title);
 				targetComboBox!.Items.RemoveAt(ix + 1);
 			}
-			ignoreTargetComboBoxSelectedIndexChanged = true;
 			targetComboBox!.SelectedIndex = sel;
 			ignoreTargetComboBoxSelectedIndexChanged = false;
 		}

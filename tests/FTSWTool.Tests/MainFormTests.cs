@@ -47,6 +47,11 @@ namespace FTSWTool.Tests
             Assert.Equal("Default template", Find<ComboBox>(form, "targetComboBox").Text);
             Assert.Equal(3, Find<ListView>(form, "shortCutKeyListView").Items.Count);
             Assert.False(Find<Button>(form, "transferButton").Enabled);
+
+            ComboBox targets = Find<ComboBox>(form, "targetComboBox");
+            targets.SelectedIndex = targets.Items.Count - 1;
+            Pump(100);
+            Assert.Equal(3, Find<ListView>(form, "shortCutKeyListView").Items.Count);
             form.Close();
         }
 

@@ -47,11 +47,6 @@ namespace FTSWTool.Tests
             Assert.Equal("Default template", Find<ComboBox>(form, "targetComboBox").Text);
             Assert.Equal(3, Find<ListView>(form, "shortCutKeyListView").Items.Count);
             Assert.False(Find<Button>(form, "transferButton").Enabled);
-
-            ComboBox targets = Find<ComboBox>(form, "targetComboBox");
-            targets.SelectedIndex = targets.Items.Count - 1;
-            Pump(100);
-            Assert.Equal(3, Find<ListView>(form, "shortCutKeyListView").Items.Count);
             form.Close();
         }
 
@@ -74,7 +69,14 @@ namespace FTSWTool.Tests
             Button transfer = Find<Button>(form, "transferButton");
             Click(transfer, new Point(transfer.Width / 2, transfer.Height / 2));
             Assert.Contains("pedal 0 page 0x07 type 0x01 modifier 0x03 keys 0x04", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
-            Assert.Equal("Current device", Find<ComboBox>(form, "targetComboBox").Text);
+            ComboBox targets = Find<ComboBox>(form, "targetComboBox");
+            Assert.Equal("Current device", targets.Text);
+
+            targets.SelectedIndex = 1;
+            Pump(100);
+            Assert.Equal("Default template", targets.Text);
+            Assert.Equal(4, list.Items.Count);
+            Assert.Equal(string.Empty, list.Items[0].SubItems[2].Text);
             form.Close();
         }
 

@@ -2083,11 +2083,12 @@ namespace FTSWTool
 
 		/// <summary>
 		/// Moving focus to the Close button fires the list's Leave event, which commits the row
-		/// being edited and removes the hook.
+		/// being edited and removes the hook. Under Mono the focus sits in the list's inner item
+		/// control, which the form's active control names.
 		/// </summary>
 		private void LeaveShortCutKeyListViewFocus()
 		{
-			if (shortCutKeyListView!.Focused) {
+			if (shortCutKeyListView!.ContainsFocus || shortCutKeyListView!.Contains(this.ActiveControl)) {
 				closeButton!.Focus();
 			}
 		}
@@ -2649,7 +2650,7 @@ namespace FTSWTool
 			// the list has focus, on the test tab only with a pedal connected.
 			bool activeKeyboardHook = false;
 			if (mainTabControl!.SelectedIndex == MAINTABINDEX_CONFIG) {
-				if (shortCutKeyListView!.Focused) {
+				if (shortCutKeyListView!.ContainsFocus) {
 					activeKeyboardHook = true;
 				}
 			}

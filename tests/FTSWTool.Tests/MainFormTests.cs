@@ -81,6 +81,35 @@ namespace FTSWTool.Tests
         }
 
         [Fact]
+        public void ToolbarSaveKeepsTheRowBeingEdited()
+        {
+            PlugPedals();
+            TemplateList templateList = new TemplateList();
+            Assert.True(templateList.Initialize());
+            templateList.RemoveTemplate("ToolbarSaveTest");
+            Template template = new Template();
+            template.CopyTemplate(templateList.GetDefaultTemplate());
+            template.isDefault = false;
+            template.currentDevice = "RS27H";
+            Assert.True(templateList.AddTemplate(template, "ToolbarSaveTest"));
+            Settings.GetInstance().lastSelectedDevice = "RS27H";
+            Settings.GetInstance().lastSelectedTemplate = "ToolbarSaveTest";
+
+            MainForm form = Open();
+            Assert.Equal("ToolbarSaveTest", Find<ComboBox>(form, "targetComboBox").Text);
+            SelectRow(form, 0);
+            PressKeys(KEY_CTRL_L, KEY_A);
+            ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
+            Rectangle save = toolStrip.Items[3].Bounds;
+            Click(toolStrip, new Point(save.X + save.Width / 2, save.Y + save.Height / 2));
+
+            Assert.Equal("ToolbarSaveTest", Find<ComboBox>(form, "targetComboBox").Text);
+            Assert.Contains("<ShortCut page=\"7\" type=\"1\" modifierKeys=\"1\"><KeyCode>4</KeyCode>", File.ReadAllText(template.filePath));
+            form.Close();
+            File.Delete(template.filePath);
+        }
+
+        [Fact]
         public void RowClearButtonEmptiesTheRow()
         {
             PlugPedals(RS31H_PEDAL);

@@ -99,6 +99,7 @@ namespace FTSWTool.Tests
             Assert.Equal("ToolbarSaveTest", Find<ComboBox>(form, "targetComboBox").Text);
             SelectRow(form, 0);
             PressKeys(KEY_CTRL_L, KEY_A);
+            Assert.Equal("[Ctrl]+[A]", Find<ListView>(form, "shortCutKeyListView").Items[0].SubItems[2].Text);
             ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
             Rectangle save = toolStrip.Items[3].Bounds;
             Click(toolStrip, new Point(save.X + save.Width / 2, save.Y + save.Height / 2));
@@ -139,6 +140,9 @@ namespace FTSWTool.Tests
             string[] lines = log.Text.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Single(lines);
             Assert.Matches(@"^\d{4}/\d{2}/\d{2} \d{2}:\d{2}:\d{2}\.\d{2}: \[Ctrl\]\+\[A\]$", lines[0]);
+            // Back on the configuration tab the hook is removed, so it takes no keys from the
+            // windows of later tests.
+            Find<TabControl>(form, "mainTabControl").SelectedIndex = 0;
             form.Close();
         }
 

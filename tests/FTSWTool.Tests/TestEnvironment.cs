@@ -76,7 +76,12 @@ namespace FTSWTool.Tests
         public static void Click(Control control, Point point)
         {
             Point screen = control.PointToScreen(point);
+            // A move is made even when the pointer is already there, so the window under it
+            // sees the pointer arrive.
+            XTestFakeMotionEvent(Display, -1, screen.X + 1, screen.Y + 1, 0);
             XTestFakeMotionEvent(Display, -1, screen.X, screen.Y, 0);
+            XFlush(Display);
+            Pump(100);
             XTestFakeButtonEvent(Display, 1, true, 0);
             XTestFakeButtonEvent(Display, 1, false, 0);
             XFlush(Display);

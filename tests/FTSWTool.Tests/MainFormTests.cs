@@ -111,6 +111,29 @@ namespace FTSWTool.Tests
         }
 
         [Fact]
+        public void PressTypeAndOperationModeAreTransferred()
+        {
+            string folder = PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            foreach (Control control in list.Controls)
+            {
+                if (control is ListViewRadioButtonPanel && control.Top < list.Items[0].Bounds.Bottom)
+                {
+                    ((RadioButton)control.Controls[2]).Checked = true;
+                }
+            }
+            Find<ComboBox>(form, "opModeComboBox").SelectedIndex = 0;
+            Assert.Equal("Current device *", Find<ComboBox>(form, "targetComboBox").Text);
+
+            Find<Button>(form, "transferButton").PerformClick();
+            string written = File.ReadAllText(Path.Combine(folder, "pedal0.txt"));
+            Assert.Contains("pedal 0 page 0x07 type 0x00 modifier 0x01 keys 0x04", written);
+            Assert.Contains("usb-mode 0x08", written);
+            form.Close();
+        }
+
+        [Fact]
         public void RowClearButtonEmptiesTheRow()
         {
             PlugPedals(RS31H_PEDAL);

@@ -35,6 +35,24 @@ namespace FTSWTool.Tests
             Click(list, new Point(bounds.X + 20, bounds.Y + bounds.Height / 2));
         }
 
+        /// <summary>
+        /// A copy of the default template saved under the title and chosen to show at start.
+        /// </summary>
+        static Template AddStartTemplate(string title)
+        {
+            TemplateList templateList = new TemplateList();
+            Assert.True(templateList.Initialize());
+            templateList.RemoveTemplate(title);
+            Template template = new Template();
+            template.CopyTemplate(templateList.GetDefaultTemplate());
+            template.isDefault = false;
+            template.currentDevice = "RS27H";
+            Assert.True(templateList.AddTemplate(template, title));
+            Settings.GetInstance().lastSelectedDevice = "RS27H";
+            Settings.GetInstance().lastSelectedTemplate = title;
+            return template;
+        }
+
         [Fact]
         public void WithoutPedal_ListsEveryModelAndTheDefaultTemplate()
         {
@@ -84,16 +102,7 @@ namespace FTSWTool.Tests
         public void ToolbarSaveKeepsTheRowBeingEdited()
         {
             PlugPedals();
-            TemplateList templateList = new TemplateList();
-            Assert.True(templateList.Initialize());
-            templateList.RemoveTemplate("ToolbarSaveTest");
-            Template template = new Template();
-            template.CopyTemplate(templateList.GetDefaultTemplate());
-            template.isDefault = false;
-            template.currentDevice = "RS27H";
-            Assert.True(templateList.AddTemplate(template, "ToolbarSaveTest"));
-            Settings.GetInstance().lastSelectedDevice = "RS27H";
-            Settings.GetInstance().lastSelectedTemplate = "ToolbarSaveTest";
+            Template template = AddStartTemplate("ToolbarSaveTest");
 
             MainForm form = Open();
             Assert.Equal("ToolbarSaveTest", Find<ComboBox>(form, "targetComboBox").Text);
@@ -152,7 +161,7 @@ namespace FTSWTool.Tests
         [Fact]
         public void TestTabLogsOnlyPressesThatAPedalSends()
         {
-            PlugPedals(RS31H_PEDAL);
+            string folder = PlugPedals(RS31H_PEDAL);
             MainForm form = Open();
             Find<TabControl>(form, "mainTabControl").SelectedIndex = 1;
             TextBox log = Find<TextBox>(form, "logTextBox");
@@ -163,9 +172,99 @@ namespace FTSWTool.Tests
             string[] lines = log.Text.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Single(lines);
             Assert.Matches(@"^\d{4}/\d{2}/\d{2} \d{2}:\d{2}:\d{2}\.\d{2}: \[Ctrl\]\+\[A\]$", lines[0]);
+            // The hook takes every key while a pedal is connected; once it is pulled out the log
+            // stays and Ctrl+A reaches the box.
+            string pulledOut = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.Move(Path.Combine(folder, "pedal0.txt"), pulledOut);
+            Pump(1200);
+            Click(log, new Point(20, 20));
+            PressKeys(KEY_CTRL_L, KEY_A);
+            Assert.Equal(log.Text, log.SelectedText);
+            Button clear = Find<Button>(form, "clearButton");
+            Click(clear, new Point(clear.Width / 2, clear.Height / 2));
+            Assert.Equal(string.Empty, log.Text);
             // Back on the configuration tab the hook is removed, so it takes no keys from the
             // windows of later tests.
             Find<TabControl>(form, "mainTabControl").SelectedIndex = 0;
+            form.Close();
+        }
+
+        [Fact]
+        public void ClosingWithAnUnsavedEditAsksToTransferFirst()
+        {
+            string folder = PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            SelectRow(form, 0);
+            PressKeys(KEY_CTRL_L, KEY_SHIFT_L, KEY_A);
+            Button close = Find<Button>(form, "closeButton");
+            string pedalFile = Path.Combine(folder, "pedal0.txt");
+
+            Assert.Equal(1, Answer(close.PerformClick, DialogResult.Cancel));
+            Assert.False(form.IsDisposed);
+            Assert.Contains("modifier 0x01 keys 0x04", File.ReadAllText(pedalFile));
+
+            Assert.Equal(1, Answer(close.PerformClick, DialogResult.Yes));
+            Assert.True(form.IsDisposed);
+            Assert.Contains("modifier 0x03 keys 0x04", File.ReadAllText(pedalFile));
+        }
+
+        [Fact]
+        public void SwitchingModelWithAnUnsavedEditAsksToSave()
+        {
+            PlugPedals();
+            Settings.GetInstance().lastSelectedDevice = "RS27H";
+            MainForm form = Open();
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            SelectRow(form, 0);
+            PressKeys(KEY_CTRL_L, KEY_A);
+            ComboBox devices = Find<ComboBox>(form, "deviceComboBox");
+            devices.Focus();
+
+            Assert.Equal(1, Answer(() => devices.SelectedItem = "RS28H", DialogResult.Cancel));
+            Assert.Equal("RS27H", devices.Text);
+            Assert.Equal("[Ctrl]+[A]", list.Items[0].SubItems[2].Text);
+
+            Assert.Equal(1, Answer(() => devices.SelectedItem = "RS28H", DialogResult.No));
+            Assert.Equal("RS28H", devices.Text);
+            Assert.Equal(string.Empty, list.Items[0].SubItems[2].Text);
+            form.Close();
+        }
+
+        [Fact]
+        public void DeletingATemplateAsksFirst()
+        {
+            PlugPedals();
+            Template template = AddStartTemplate("DeleteTest");
+            MainForm form = Open();
+            ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
+            Rectangle delete = toolStrip.Items[6].Bounds;
+
+            Assert.Equal(1, Answer(() => Click(toolStrip, new Point(delete.X + delete.Width / 2, delete.Y + delete.Height / 2)), DialogResult.No));
+            Assert.True(File.Exists(template.filePath));
+            Assert.Equal(1, Answer(() => Click(toolStrip, new Point(delete.X + delete.Width / 2, delete.Y + delete.Height / 2)), DialogResult.Yes));
+            Assert.False(File.Exists(template.filePath));
+            Assert.Equal("Default template", Find<ComboBox>(form, "targetComboBox").Text);
+            form.Close();
+        }
+
+        [Fact]
+        public void TwoPedalsOfDifferentModelsAreWarnedAndNoneIsSelected()
+        {
+            PlugPedals(RS31H_PEDAL, "RS27H\nserial 27000001\n");
+            MainForm form = null;
+            Assert.Equal(1, Answer(() => form = Open(), DialogResult.OK));
+            Assert.Equal(string.Empty, Find<TextBox>(form, "serialNumTextBox").Text);
+            Assert.False(Find<Button>(form, "transferButton").Enabled);
+            form.Close();
+        }
+
+        [Fact]
+        public void AboutOpensFromTheHelpMenu()
+        {
+            PlugPedals();
+            MainForm form = Open();
+            ToolStripMenuItem help = (ToolStripMenuItem)Find<MenuStrip>(form, "mainMenuStrip").Items[1];
+            Assert.Equal(1, Answer(help.DropDownItems[3].PerformClick, DialogResult.OK));
             form.Close();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -66,6 +67,35 @@ namespace FTSWTool.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>
+        /// Runs the action while a timer gives each modal dialog that opens the next answer
+        /// (Cancel once they run out), and returns how many dialogs were answered.
+        /// </summary>
+        public static int Answer(Action action, params DialogResult[] answers)
+        {
+            List<Form> answered = new List<Form>();
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+            {
+                timer.Interval = 300;
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form open in Application.OpenForms)
+                    {
+                        if (open.Modal && !answered.Contains(open))
+                        {
+                            answered.Add(open);
+                            open.DialogResult = answered.Count <= answers.Length ? answers[answered.Count - 1] : DialogResult.Cancel;
+                            break;
+                        }
+                    }
+                };
+                timer.Start();
+                action();
+                Pump(300);
+            }
+            return answered.Count;
         }
 
         public static T Find<T>(Form form, string name) where T : Control

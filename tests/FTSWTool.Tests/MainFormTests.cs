@@ -248,6 +248,44 @@ namespace FTSWTool.Tests
         }
 
         [Fact]
+        public void ReadAndResetShowWhatThePedalHolds()
+        {
+            string folder = PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            string pedalFile = Path.Combine(folder, "pedal0.txt");
+            File.WriteAllText(pedalFile, RS31H_PEDAL.Replace("modifier 0x01 keys 0x04", "modifier 0x00 keys 0x05").Replace("0x18", "0x08"));
+            ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
+            Rectangle read = toolStrip.Items[0].Bounds;
+            Click(toolStrip, new Point(read.X + read.Width / 2, read.Y + read.Height / 2));
+            Assert.Equal("[B]", list.Items[0].SubItems[2].Text);
+            Assert.Equal(0, Find<ComboBox>(form, "opModeComboBox").SelectedIndex);
+
+            ToolStripItem reset = ((ToolStripMenuItem)Find<MenuStrip>(form, "mainMenuStrip").Items[0]).DropDownItems[10];
+            Assert.Equal(1, Answer(reset.PerformClick, DialogResult.No));
+            Assert.Equal("[B]", list.Items[0].SubItems[2].Text);
+            Assert.Equal(1, Answer(reset.PerformClick, DialogResult.Yes));
+            Assert.Equal(string.Empty, list.Items[0].SubItems[2].Text);
+            string written = File.ReadAllText(pedalFile).Replace("\r", "");
+            Assert.Contains("pedal 0 page 0x07 type 0x01 modifier 0x00 keys\n", written);
+            Assert.Contains("usb-mode 0x18", written);
+            Assert.Equal("Current device", Find<ComboBox>(form, "targetComboBox").Text);
+            form.Close();
+        }
+
+        [Fact]
+        public void OldModePedalIsSwitchedAndComesBackAsItsHModel()
+        {
+            string folder = PlugPedals("RS31H\nold-mode\nserial 31000002\n");
+            MainForm form = Open();
+            Pump(1500);
+            Assert.Equal("RS31H", Find<ComboBox>(form, "deviceComboBox").Text);
+            Assert.Equal("31000002", Find<TextBox>(form, "serialNumTextBox").Text);
+            Assert.DoesNotContain("old-mode", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
+            form.Close();
+        }
+
+        [Fact]
         public void TwoPedalsOfDifferentModelsAreWarnedAndNoneIsSelected()
         {
             PlugPedals(RS31H_PEDAL, "RS27H\nserial 27000001\n");

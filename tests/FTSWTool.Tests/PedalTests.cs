@@ -43,52 +43,6 @@ namespace FTSWTool.Tests
         }
 
         [Fact]
-        public void RestoreDefaultsGivesFactorySettings()
-        {
-            string folder = PlugPedals("RS27H\nserial 27000001\nusb-mode 0x08\npedal 0 page 0x07 type 0x02 modifier 0x01 keys 0x04\n");
-            FootSwitch footSwitch = OpenCommandInterface(FootSwitchType.RS27H);
-            Assert.True(footSwitch.RestoreDefaultSettings());
-            Assert.True(footSwitch.ResetDeviceSettings());
-            footSwitch.CloseFootSwitch();
-
-            Assert.Equal("27000001", footSwitch.serialId);
-            TemplateDevice device = footSwitch.template.deviceList[0];
-            Assert.Equal(3, device.buttonList.Count);
-            Assert.False(device.buttonList[0].shortCut.ContainShortCutInfo());
-            Assert.Equal(0x18, device.defaultUsbMode);
-            Assert.Contains("usb-mode 0x18", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
-        }
-
-        [Fact]
-        public void OldModePedalComesBackAsItsHModelAfterTheSwitch()
-        {
-            string folder = PlugPedals("RS31H\nold-mode\n");
-            FootSwitchList list = new FootSwitchList();
-            list.Reset();
-            Assert.Equal(FootSwitchType.RS31, list.GetCurrentFootSwitch().footSwitchType);
-
-            FootSwitch footSwitch = list.GetCurrentFootSwitch();
-            Assert.True(footSwitch.InitializeFootSwitch(System.IntPtr.Zero));
-            Assert.True(footSwitch.SetHidKeyboardMode());
-            Thread.Sleep(600);
-            footSwitch.CloseFootSwitch();
-            Assert.DoesNotContain("old-mode", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
-
-            list.Reset();
-            Assert.Equal(1, list.GetCount());
-            Assert.Equal(FootSwitchType.RS31H, list.GetCurrentFootSwitch().footSwitchType);
-        }
-
-        [Fact]
-        public void TwoModelsAtOnceAreBothFound()
-        {
-            PlugPedals("RS27H\n", "RS31H\n");
-            FootSwitchList list = new FootSwitchList();
-            list.Reset();
-            Assert.Equal(2, list.GetCount());
-        }
-
-        [Fact]
         public void PulledOutPedalFailsItsCommands()
         {
             string folder = PlugPedals("RS31H\n");

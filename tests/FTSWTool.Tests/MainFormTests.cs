@@ -35,6 +35,13 @@ namespace FTSWTool.Tests
             Click(list, new Point(bounds.X + 20, bounds.Y + bounds.Height / 2));
         }
 
+        static void ClickToolBarItem(MainForm form, int index)
+        {
+            ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
+            Rectangle bounds = toolStrip.Items[index].Bounds;
+            Click(toolStrip, new Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
+        }
+
         /// <summary>
         /// A copy of the default template saved under the title and chosen to show at start.
         /// </summary>
@@ -109,9 +116,7 @@ namespace FTSWTool.Tests
             SelectRow(form, 0);
             PressKeys(KEY_CTRL_L, KEY_A);
             Assert.Equal("[Ctrl]+[A]", Find<ListView>(form, "shortCutKeyListView").Items[0].SubItems[2].Text);
-            ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
-            Rectangle save = toolStrip.Items[3].Bounds;
-            Click(toolStrip, new Point(save.X + save.Width / 2, save.Y + save.Height / 2));
+            ClickToolBarItem(form, 3);
 
             Assert.Equal("ToolbarSaveTest", Find<ComboBox>(form, "targetComboBox").Text);
             Assert.Contains("<ShortCut page=\"7\" type=\"1\" modifierKeys=\"1\"><KeyCode>4</KeyCode>", File.ReadAllText(template.filePath));
@@ -236,12 +241,10 @@ namespace FTSWTool.Tests
             PlugPedals();
             Template template = AddStartTemplate("DeleteTest");
             MainForm form = Open();
-            ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
-            Rectangle delete = toolStrip.Items[6].Bounds;
 
-            Assert.Equal(1, Answer(() => Click(toolStrip, new Point(delete.X + delete.Width / 2, delete.Y + delete.Height / 2)), DialogResult.No));
+            Assert.Equal(1, Answer(() => ClickToolBarItem(form, 6), DialogResult.No));
             Assert.True(File.Exists(template.filePath));
-            Assert.Equal(1, Answer(() => Click(toolStrip, new Point(delete.X + delete.Width / 2, delete.Y + delete.Height / 2)), DialogResult.Yes));
+            Assert.Equal(1, Answer(() => ClickToolBarItem(form, 6), DialogResult.Yes));
             Assert.False(File.Exists(template.filePath));
             Assert.Equal("Default template", Find<ComboBox>(form, "targetComboBox").Text);
             form.Close();
@@ -255,9 +258,7 @@ namespace FTSWTool.Tests
             ListView list = Find<ListView>(form, "shortCutKeyListView");
             string pedalFile = Path.Combine(folder, "pedal0.txt");
             File.WriteAllText(pedalFile, RS31H_PEDAL.Replace("modifier 0x01 keys 0x04", "modifier 0x00 keys 0x05").Replace("0x18", "0x08"));
-            ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
-            Rectangle read = toolStrip.Items[0].Bounds;
-            Click(toolStrip, new Point(read.X + read.Width / 2, read.Y + read.Height / 2));
+            ClickToolBarItem(form, 0);
             Assert.Equal("[B]", list.Items[0].SubItems[2].Text);
             Assert.Equal(0, Find<ComboBox>(form, "opModeComboBox").SelectedIndex);
 

@@ -94,26 +94,27 @@ namespace FTSWTool
                             // The flag is set before the attributes are scanned so that version on
                             // the Settings element itself is read. SaveSettings writes Settings as
                             // an empty element, which yields no EndElement node, so this flag then
-                            // stays set.
+                            // stays set. An empty preference element (<Language /> when no
+                            // language was chosen) has no text and no EndElement, so it sets no flag.
                             if (textReader.Name == ELEMENT_SETTINGS)
                             {
                                 bFileSettings = true;
                             }
                             if (textReader.Name == ELEMENT_LANGUAGE)
                             {
-                                bElementLanguage = true;
+                                bElementLanguage = !textReader.IsEmptyElement;
                             }
                             if (textReader.Name == ELEMENT_WRITINGMODEMSG)
                             {
-                                bElementWritingModeMsg = true;
+                                bElementWritingModeMsg = !textReader.IsEmptyElement;
                             }
                             if (textReader.Name == ELEMENT_LASTSELECTEDDEVICE)
                             {
-                                bElementDevice = true;
+                                bElementDevice = !textReader.IsEmptyElement;
                             }
                             if (textReader.Name == ELEMENT_LASTSELECTEDTEMPLATE)
                             {
-                                bElementTemplate = true;
+                                bElementTemplate = !textReader.IsEmptyElement;
                             }
                             if (textReader.MoveToFirstAttribute())
                             {

@@ -40,7 +40,15 @@ namespace FTSWTool.Tests
             Assert.Equal("RS28H", settings.lastSelectedDevice);
             Assert.Equal("Work", settings.lastSelectedTemplate);
             Assert.Equal(0, settings.writingModeMsg);
+
+            // No language chosen: <Language /> must not take the text of the elements after it.
             settings.language = string.Empty;
+            Assert.True(settings.SaveSettings());
+            settings.lastSelectedDevice = settings.lastSelectedTemplate = string.Empty;
+            Assert.True(settings.LoadSettings());
+            Assert.Equal(string.Empty, settings.language);
+            Assert.Equal("RS28H", settings.lastSelectedDevice);
+            Assert.Equal("Work", settings.lastSelectedTemplate);
         }
 
         [Fact]

@@ -1390,7 +1390,10 @@ namespace FTSWTool
 			// While the list has focus the hook is installed, so key presses become the row's
 			// shortcut instead of reaching the form.
 			keyboardHook!.RegisterKeyboardHook(this.Handle, false);
-			if (shortCutKeyListView!.SelectedItems.Count > 0) {
+			// An edit already open is kept: under Mono a click on another row of the focused list
+			// raises Enter again, and restarting would reload the row's stored keys over the typed
+			// ones.
+			if (shortCutKeyListView!.SelectedItems.Count > 0 && editListViewRow == -1) {
 				this.StartShortCutKeyEdit();
 			}
 			this.ResetRadioButtonBackColorInShortCutKeyListView();

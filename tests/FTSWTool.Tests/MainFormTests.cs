@@ -12,7 +12,7 @@ namespace FTSWTool.Tests
     /// </summary>
     public class MainFormTests
     {
-        const uint KEY_ESCAPE = 9, KEY_CTRL_L = 37, KEY_A = 38, KEY_SHIFT_L = 50, KEY_CTRL_R = 105;
+        const uint KEY_ESCAPE = 9, KEY_CTRL_L = 37, KEY_A = 38, KEY_SHIFT_L = 50, KEY_B = 56, KEY_CTRL_R = 105;
 
         const string RS31H_PEDAL = "RS31H\nserial 31000001\nusb-mode 0x18\n"
             + "pedal 0 page 0x07 type 0x01 modifier 0x01 keys 0x04\n"
@@ -102,6 +102,24 @@ namespace FTSWTool.Tests
             Assert.Equal("Default template", targets.Text);
             Assert.Equal(4, list.Items.Count);
             Assert.Equal(string.Empty, list.Items[0].SubItems[2].Text);
+            form.Close();
+        }
+
+        [Fact]
+        public void ClickingAnotherRowKeepsTheKeysTypedIntoTheFirst()
+        {
+            string folder = PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            SelectRow(form, 1);
+            PressKeys(KEY_CTRL_L, KEY_B);
+            SelectRow(form, 2);
+            Assert.Equal("[Ctrl]+[B]", list.Items[1].SubItems[2].Text);
+            Assert.Equal("Current device *", Find<ComboBox>(form, "targetComboBox").Text);
+
+            Button transfer = Find<Button>(form, "transferButton");
+            Click(transfer, new Point(transfer.Width / 2, transfer.Height / 2));
+            Assert.Contains("pedal 2 page 0x07 type 0x01 modifier 0x01 keys 0x05", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
             form.Close();
         }
 

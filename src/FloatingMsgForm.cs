@@ -86,6 +86,7 @@ namespace FTSWTool
             if (this.showTimer != null)
             {
                 this.showTimer.Enabled = false;
+                this.showTimer.Dispose();
             }
         }
 
@@ -97,7 +98,6 @@ namespace FTSWTool
             // edges at x + width and y + height. This keeps the silver border inside the form.
             e.Graphics.DrawRectangle(pen, 0, 0, s.Width - 1, s.Height - 1);
             pen.Dispose();
-            e.Graphics.Dispose();
         }
 
         private void FloatingMsgForm_ShowTimerTick(object sender, EventArgs e)

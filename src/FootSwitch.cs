@@ -91,8 +91,8 @@ namespace FTSWTool
         ushort productId;
 
         Thread readThread = null;
-        bool waitCmdRsp = false;
-        byte cmdRspMsg = 0;
+        volatile bool waitCmdRsp = false;
+        volatile byte cmdRspMsg = 0;
 
         HIDController hidController = new HIDController();
         List<IntPtr> hHidList = new List<IntPtr>();

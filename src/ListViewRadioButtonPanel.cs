@@ -160,7 +160,7 @@ namespace FTSWTool
             string subName = string.Format("({0}:{1})", className, MethodBase.GetCurrentMethod().Name);
             DebugLog.TraceDbg(string.Format("{0} {1}", subName, index));
 
-            if (radioButtons.Length <= index)
+            if (radioButtons == null || radioButtons.Length <= index)
             {
                 DebugLog.TraceErr(string.Format("{0} parameter error", subName));
                 return;

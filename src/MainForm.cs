@@ -1258,7 +1258,9 @@ namespace FTSWTool
 							if (!this.TransferSettingsToFootSwitch()) {
 								DebugLog.TraceErr(string.Format("{0} Failed to transfer settings", funcName));
 							}
-							this.ShowFloatingMessage(Localize.GetString("IDS_Message_Setting_complete"), 1000);
+							else {
+								this.ShowFloatingMessage(Localize.GetString("IDS_Message_Setting_complete"), 1000);
+							}
 						}
 						else if (result == DialogResult.Cancel) {
 							// Cancel goes back to the previous entry. That entry may currently
@@ -2645,8 +2647,9 @@ namespace FTSWTool
 				}
 				// A 500 ms wait comes before writing to the newly connected pedal.
 				Thread.Sleep(500);
-				this.TransferSettingsToFootSwitch();
-				this.ShowFloatingMessage(Localize.GetString("IDS_Message_Complete"), 0);
+				if (this.TransferSettingsToFootSwitch()) {
+					this.ShowFloatingMessage(Localize.GetString("IDS_Message_Complete"), 0);
+				}
 			}
 			
 			// The hook is restored to match the current state: on the configuration tab only while
@@ -2723,8 +2726,9 @@ namespace FTSWTool
 
 		/// <summary>
 		/// Copies the selected device's settings from the working template into the pedal's
-		/// template, then writes the shortcuts and USB mode. Only a missing pedal or a missing
-		/// device entry returns false.
+		/// template, then writes the shortcuts and USB mode. A missing pedal, a missing device entry
+		/// or a failed write returns false; after a failed write the pedal's template is put back,
+		/// so the edit still shows as not transferred.
 		/// </summary>
 		private bool TransferSettingsToFootSwitch()
 		{
@@ -2741,12 +2745,21 @@ namespace FTSWTool
 				return false;
 			}
 			// The pedal's template holds a single device, at index 0.
+			TemplateDevice oldTemplateDevice = new TemplateDevice();
+			oldTemplateDevice.CopyTemplateDevice(footSwitch.template!.deviceList[0]);
 			footSwitch.template!.deviceList[0].CopyTemplateDevice(templateDevice!);
+			bool written = true;
 			if (!footSwitch.WriteShortCutKey()) {
 				DebugLog.TraceErr(string.Format("{0} Failed to write shortcut key", funcName));
+				written = false;
 			}
 			if (!footSwitch.WriteDefaultUsbMode()) {
 				DebugLog.TraceErr(string.Format("{0} Failed to write default USB mode", funcName));
+				written = false;
+			}
+			if (!written) {
+				footSwitch.template!.deviceList[0].CopyTemplateDevice(oldTemplateDevice);
+				return false;
 			}
 			// The pedal now matches the working template, so the edited mark is recalculated.
 			this.ResetSelectedTargetComboBoxItem();
@@ -2997,7 +3010,7 @@ namespace FTSWTool
 			strMsg += timeStamp;
 			strMsg += ": ";
 			strMsg += logMsg;
-			strMsg += "\n";
+			strMsg += "\r\n";
 			logTextBox!.AppendText(strMsg);
 			logTextBox!.Select(logTextBox!.Text.Length, 0);
 		}

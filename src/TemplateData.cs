@@ -279,8 +279,8 @@ namespace FTSWTool
 
         /// <summary>
         /// deviceList is not cleared first, so a second call appends to the devices already held.
-        /// Returns false when the file is missing, XML parsing fails, or no version or supported
-        /// device was read.
+        /// Returns false when the file is missing, XML or number parsing fails, or no version or
+        /// supported device was read.
         /// </summary>
         public bool LoadTemplate()
         {
@@ -468,9 +468,9 @@ namespace FTSWTool
                     }
                 }
             }
-            catch (XmlException ex)
+            catch (Exception ex) when (ex is XmlException || ex is FormatException || ex is OverflowException)
             {
-                DebugLog.TraceErr(String.Format("{0} XmlException, {1}", methodName, ex.ToString()));
+                DebugLog.TraceErr(String.Format("{0} Exception, {1}", methodName, ex.ToString()));
                 result = false;
             }
             finally

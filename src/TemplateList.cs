@@ -318,8 +318,9 @@ namespace FTSWTool
             string tracePrefix = string.Format("({0}:{1})", className, MethodInfo.GetCurrentMethod().Name);
             DebugLog.TraceDbg(tracePrefix);
 
+            // Only user templates are removed; the default template and its file stay.
             Template temp = GetTemplate(title);
-            if(temp == null)
+            if(temp == null || temp.isDefault)
             {
                 DebugLog.TraceErr(string.Format("{0} Not found template", tracePrefix));
                 return false;

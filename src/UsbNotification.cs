@@ -63,7 +63,10 @@ namespace FTSWTool
 
             // Flags 0 means hRecipient is a window handle. The call returns IntPtr.Zero on
             // failure; a non-zero handle is later passed to UnregisterUsbDeviceNotification.
-            return RegisterDeviceNotification(hWindow, devBroadcastDeviceInterfaceBuffer, 0);
+            // The filter is only read during the call, so its buffer is freed after it.
+            IntPtr hNotification = RegisterDeviceNotification(hWindow, devBroadcastDeviceInterfaceBuffer, 0);
+            Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
+            return hNotification;
         }
 
         public static void UnregisterUsbDeviceNotification(IntPtr hNotification)

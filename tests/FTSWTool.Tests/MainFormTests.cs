@@ -70,8 +70,11 @@ namespace FTSWTool.Tests
             ComboBox devices = Find<ComboBox>(form, "deviceComboBox");
             Assert.Equal(new object[] { "RS27H", "RS28H", "RS31H" }, devices.Items.Cast());
             Assert.Equal("Default template", Find<ComboBox>(form, "targetComboBox").Text);
-            Assert.Equal(3, Find<ListView>(form, "shortCutKeyListView").Items.Count);
+            ListView list = Find<ListView>(form, "shortCutKeyListView");
+            Assert.Equal(3, list.Items.Count);
             Assert.False(Find<Button>(form, "transferButton").Enabled);
+            // The panel below a three-row list has no radio button to check.
+            new ListViewRadioButtonPanel(list, 3, 3, 3).CheckRadioButton(0);
             form.Close();
         }
 
@@ -192,7 +195,9 @@ namespace FTSWTool.Tests
 
             PressKeys(KEY_CTRL_L, KEY_A);
             PressKeys(KEY_CTRL_R, KEY_SHIFT_L);
-            string[] lines = log.Text.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            // A multiline text box breaks lines at CR LF only.
+            Assert.EndsWith("\r\n", log.Text);
+            string[] lines = log.Text.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Single(lines);
             Assert.Matches(@"^\d{4}/\d{2}/\d{2} \d{2}:\d{2}:\d{2}\.\d{2}: \[Ctrl\]\+\[A\]$", lines[0]);
             // The hook takes every key while a pedal is connected; once it is pulled out the log
@@ -229,6 +234,31 @@ namespace FTSWTool.Tests
             Assert.Equal(1, Answer(close.PerformClick, DialogResult.Yes));
             Assert.True(form.IsDisposed);
             Assert.Contains("modifier 0x03 keys 0x04", File.ReadAllText(pedalFile));
+        }
+
+        [Fact]
+        public void FailedTransferIsNotReportedAsDone()
+        {
+            string folder = PlugPedals(RS31H_PEDAL);
+            MainForm form = Open();
+            SelectRow(form, 0);
+            PressKeys(KEY_CTRL_L, KEY_SHIFT_L, KEY_A);
+            // A pedal file that no longer loads makes the pedal ignore every command.
+            File.AppendAllText(Path.Combine(folder, "pedal0.txt"), "usb-mode zz\n");
+
+            Button transfer = Find<Button>(form, "transferButton");
+            Click(transfer, new Point(transfer.Width / 2, transfer.Height / 2));
+            foreach (Form open in Application.OpenForms)
+            {
+                Assert.False(open is FloatingMsgForm && open.Visible);
+            }
+            Assert.Equal("Current device *", Find<ComboBox>(form, "targetComboBox").Text);
+
+            Button close = Find<Button>(form, "closeButton");
+            Assert.Equal(1, Answer(close.PerformClick, DialogResult.Yes));
+            Assert.False(form.IsDisposed);
+            Assert.Equal(1, Answer(close.PerformClick, DialogResult.No));
+            Assert.True(form.IsDisposed);
         }
 
         [Fact]

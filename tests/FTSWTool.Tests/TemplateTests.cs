@@ -38,8 +38,12 @@ namespace FTSWTool.Tests
             Assert.True(list.AddTemplate(template, "UserTemplateTest"));
             Assert.False(list.AddTemplate(template, "UserTemplateTest"));
 
+            string badNumberPath = Path.Combine(list.GetTemplateDirPath(), "BadNumberTest.xml");
+            File.WriteAllText(badNumberPath, File.ReadAllText(template.filePath).Replace("id=\"0\"", "id=\"zero\""));
             TemplateList reloaded = new TemplateList();
             Assert.True(reloaded.Initialize());
+            File.Delete(badNumberPath);
+            Assert.DoesNotContain("BadNumberTest", reloaded.GetTemplateTitleList("RS28H"));
             Assert.Contains("UserTemplateTest", reloaded.GetTemplateTitleList("RS28H"));
             Assert.DoesNotContain("UserTemplateTest", reloaded.GetTemplateTitleList("RS31H"));
             Template loaded = reloaded.GetTemplate("UserTemplateTest");
@@ -48,6 +52,8 @@ namespace FTSWTool.Tests
 
             Assert.True(reloaded.RemoveTemplate("UserTemplateTest"));
             Assert.False(File.Exists(loaded.filePath));
+            Assert.False(reloaded.RemoveTemplate("Default template"));
+            Assert.True(File.Exists(reloaded.GetDefaultTemplate().filePath));
         }
     }
 }

@@ -35,6 +35,12 @@ namespace FTSWTool.Tests
             Click(list, new Point(bounds.X + 20, bounds.Y + bounds.Height / 2));
         }
 
+        static void ClickButton(MainForm form, string name)
+        {
+            Button button = Find<Button>(form, name);
+            Click(button, new Point(button.Width / 2, button.Height / 2));
+        }
+
         static void ClickToolBarItem(MainForm form, int index)
         {
             ToolStrip toolStrip = Find<ToolStrip>(form, "mainToolStrip");
@@ -94,8 +100,7 @@ namespace FTSWTool.Tests
             Assert.Equal("[Ctrl]+[Shift]+[A]", list.Items[0].SubItems[2].Text);
             Assert.Equal("Current device *", Find<ComboBox>(form, "targetComboBox").Text);
 
-            Button transfer = Find<Button>(form, "transferButton");
-            Click(transfer, new Point(transfer.Width / 2, transfer.Height / 2));
+            ClickButton(form, "transferButton");
             Assert.Contains("pedal 0 page 0x07 type 0x01 modifier 0x03 keys 0x04", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
             ComboBox targets = Find<ComboBox>(form, "targetComboBox");
             Assert.Equal("Current device", targets.Text);
@@ -120,8 +125,7 @@ namespace FTSWTool.Tests
             Assert.Equal("[Ctrl]+[B]", list.Items[1].SubItems[2].Text);
             Assert.Equal("Current device *", Find<ComboBox>(form, "targetComboBox").Text);
 
-            Button transfer = Find<Button>(form, "transferButton");
-            Click(transfer, new Point(transfer.Width / 2, transfer.Height / 2));
+            ClickButton(form, "transferButton");
             Assert.Contains("pedal 2 page 0x07 type 0x01 modifier 0x01 keys 0x05", File.ReadAllText(Path.Combine(folder, "pedal0.txt")));
             form.Close();
         }
@@ -208,8 +212,7 @@ namespace FTSWTool.Tests
             Click(log, new Point(20, 20));
             PressKeys(KEY_CTRL_L, KEY_A);
             Assert.Equal(log.Text, log.SelectedText);
-            Button clear = Find<Button>(form, "clearButton");
-            Click(clear, new Point(clear.Width / 2, clear.Height / 2));
+            ClickButton(form, "clearButton");
             Assert.Equal(string.Empty, log.Text);
             // Back on the configuration tab the hook is removed, so it takes no keys from the
             // windows of later tests.
@@ -246,8 +249,7 @@ namespace FTSWTool.Tests
             // A pedal file that no longer loads makes the pedal ignore every command.
             File.AppendAllText(Path.Combine(folder, "pedal0.txt"), "usb-mode zz\n");
 
-            Button transfer = Find<Button>(form, "transferButton");
-            Click(transfer, new Point(transfer.Width / 2, transfer.Height / 2));
+            ClickButton(form, "transferButton");
             foreach (Form open in Application.OpenForms)
             {
                 Assert.False(open is FloatingMsgForm && open.Visible);

@@ -190,7 +190,7 @@ namespace FTSWTool
             {
                 // ReportData[10] holds the serial length, and the text starts right after it at
                 // ReportData[11]. For example, a length of 8 reads bytes 11 to 18.
-                serialId = Encoding.UTF8.GetString(data, OFFSET_WRITE_TRANSFER_LENGTH, data[OFFSET_READ_DATA]);
+                serialId = Encoding.UTF8.GetString(data, OFFSET_READ_DATA + 1, data[OFFSET_READ_DATA]);
                 DebugLog.TraceDbg(serialId);
             }
             else if (data[OFFSET_READ_ITEMID] == ITEMID_SHORTCUT_KEY)
@@ -641,7 +641,7 @@ namespace FTSWTool
 
             // 6 header bytes plus 6 key codes gives 12. The length byte holds 11, the count of
             // bytes after itself. Copied in at ReportData[11], the codes end at ReportData[22].
-            uint size = 6 + MAX_NUMOFKEYCODE;
+            uint size = ITEMDATA_SHORTCUT_KEY_KEY_CODE + MAX_NUMOFKEYCODE;
             byte[] data = new byte[size];
 
             data[ITEMDATA_SHORTCUT_KEY_TRANSFER_LENGTH] = (byte)(size - 1);
@@ -808,28 +808,28 @@ namespace FTSWTool
             string subName = string.Format("({0}:{1})", className, MethodBase.GetCurrentMethod().Name);
             DebugLog.TraceDbg(subName);
 
-            byte pedalId = 0x00;
+            byte pedalId = FS_ID_LEFT;
             if (ReadShortCutKey(pedalId) == false)
             {
                 DebugLog.TraceErr(string.Format("{0} Failed to read SHORTCUT KEY {1}", subName, pedalId));
                 return false;
             }
 
-            pedalId = 0x01;
+            pedalId = FS_ID_RIGHT;
             if (ReadShortCutKey(pedalId) == false)
             {
                 DebugLog.TraceErr(string.Format("{0} Failed to read SHORTCUT KEY {1}", subName, pedalId));
                 return false;
             }
 
-            pedalId = 0x02;
+            pedalId = FS_ID_CENTER;
             if (ReadShortCutKey(pedalId) == false)
             {
                 DebugLog.TraceErr(string.Format("{0} Failed to read SHORTCUT KEY {1}", subName, pedalId));
                 return false;
             }
 
-            pedalId = 0x03;
+            pedalId = FS_ID_TOP;
             if (footSwitchType == FootSwitchType.RS31H)
             {
                 if (ReadShortCutKey(pedalId) == false)
@@ -858,28 +858,28 @@ namespace FTSWTool
             string subName = string.Format("({0}:{1})", className, MethodBase.GetCurrentMethod().Name);
             DebugLog.TraceDbg(subName);
 
-            byte pedalId = 0x00;
+            byte pedalId = FS_ID_LEFT;
             if (WriteShortCutKey(pedalId) == false)
             {
                 DebugLog.TraceErr(string.Format("{0} Failed to write SHORTCUT KEY {1}", subName, pedalId));
                 return false;
             }
 
-            pedalId = 0x01;
+            pedalId = FS_ID_RIGHT;
             if (WriteShortCutKey(pedalId) == false)
             {
                 DebugLog.TraceErr(string.Format("{0} Failed to write SHORTCUT KEY {1}", subName, pedalId));
                 return false;
             }
 
-            pedalId = 0x02;
+            pedalId = FS_ID_CENTER;
             if (WriteShortCutKey(pedalId) == false)
             {
                 DebugLog.TraceErr(string.Format("{0} Failed to write SHORTCUT KEY {1}", subName, pedalId));
                 return false;
             }
 
-            pedalId = 0x03;
+            pedalId = FS_ID_TOP;
             if (footSwitchType == FootSwitchType.RS31H)
             {
                 if (WriteShortCutKey(pedalId) == false)

@@ -1124,9 +1124,9 @@ namespace FTSWTool
 		{
 			string funcName = string.Format("({0}:{1})", className, MethodInfo.GetCurrentMethod()!.Name);
 			DebugLog.TraceDbg(funcName);
-			// Index 1 is the test tab. The hook is held only while the form is active and a pedal
-			// is connected, and the previous press is cleared first.
-			if (mainTabControl!.SelectedIndex == 1 && footSwitch != null) {
+			// On the test tab the hook is held only while the form is active and a pedal is
+			// connected, and the previous press is cleared first.
+			if (mainTabControl!.SelectedIndex == MAINTABINDEX_TEST && footSwitch != null) {
 				editShortCut.ClearTemplateShortCut();
 				keyboardHook!.RegisterKeyboardHook(this.Handle, true);
 			}
@@ -1484,13 +1484,13 @@ namespace FTSWTool
 			TemplateButton templateButton = templateDevice.buttonList[e.row];
 			byte type = 0;
 			if (e.checkedIndex == 0) {
-				type = 1; //single key
+				type = FootSwitch.FS_ST_TYPE1; //single key
 			}
 			if (e.checkedIndex == 1) {
-				type = 2; //double key
+				type = FootSwitch.FS_ST_TYPE2; //double key
 			}
 			if (e.checkedIndex == 2) {
-				type = 0; //long
+				type = FootSwitch.FS_ST_TYPE0; //long
 			}
 			templateButton.shortCut.type = type;
 
@@ -1527,10 +1527,10 @@ namespace FTSWTool
 			// Vendor writes 8 and keyboard writes 24. ResetOperationModeComboBox reads 24 back as
 			// keyboard because bit 4 (16) is set, and 8 back as vendor.
 			if (opModeComboBox!.SelectedIndex == OPMODECOMBOINDEX_VENDOR) {
-				templateDevice!.defaultUsbMode = 8;
+				templateDevice!.defaultUsbMode = FootSwitch.USBMODE_HID_VENDOR;
 			}
 			else {
-				templateDevice!.defaultUsbMode = 24;
+				templateDevice!.defaultUsbMode = FootSwitch.USBMODE_HID_VENDOR | FootSwitch.USBMODE_HID_KEYBOARD;
 			}
 
 			selectedOpModeComboBox = opModeComboBox!.Text;
@@ -1899,16 +1899,16 @@ namespace FTSWTool
 		{
 			string pedal = string.Empty;
 			// Button ids 0 to 3 name the pedals. Any other id gives an empty label.
-			if (templateButton.id == 0) {
+			if (templateButton.id == FootSwitch.FS_ID_LEFT) {
 				pedal = Localize.GetString("IDS_Pedal_LEFT");
 			}
-			if (templateButton.id == 1) {
+			if (templateButton.id == FootSwitch.FS_ID_RIGHT) {
 				pedal = Localize.GetString("IDS_Pedal_RIGHT");
 			}
-			if (templateButton.id == 2) {
+			if (templateButton.id == FootSwitch.FS_ID_CENTER) {
 				pedal = Localize.GetString("IDS_Pedal_CENTER");
 			}
-			if (templateButton.id == 3) {
+			if (templateButton.id == FootSwitch.FS_ID_TOP) {
 				pedal = Localize.GetString("IDS_Pedal_TOP");
 			}
 			return pedal;
@@ -1921,29 +1921,29 @@ namespace FTSWTool
 		private string GetModifierKeysString(byte modifierKeys)
 		{
 			string modifier = string.Empty;
-			if ((modifierKeys & (1 << 0)) == (1 << 0)
-			 || (modifierKeys & (1 << 4)) == (1 << 4)) {
+			if ((modifierKeys & FootSwitch.MODIFIERKEYS_LEFTCTRL) == FootSwitch.MODIFIERKEYS_LEFTCTRL
+			 || (modifierKeys & FootSwitch.MODIFIERKEYS_RIGHTCTRL) == FootSwitch.MODIFIERKEYS_RIGHTCTRL) {
 				if (modifier.Length > 0) {
 					modifier += "+";
 				}
 				modifier += string.Format("[{0}]", Localize.GetString("IDS_SpecialKey_Ctrl"));
 			}
-			if ((modifierKeys & 1 << 1) == (1 << 1)
-			 || (modifierKeys & 1 << 5) == (1 << 5)) {
+			if ((modifierKeys & FootSwitch.MODIFIERKEYS_LEFTSHIFT) == FootSwitch.MODIFIERKEYS_LEFTSHIFT
+			 || (modifierKeys & FootSwitch.MODIFIERKEYS_RIGHTSHIFT) == FootSwitch.MODIFIERKEYS_RIGHTSHIFT) {
 				if (modifier.Length > 0) {
 					modifier += "+";
 				}
 				modifier += string.Format("[{0}]", Localize.GetString("IDS_SpecialKey_Shift"));
 			}
-			if ((modifierKeys & (1 << 2)) == (1 << 2)
-			 || (modifierKeys & (1 << 6)) == (1 << 6)) {
+			if ((modifierKeys & FootSwitch.MODIFIERKEYS_LEFTALT) == FootSwitch.MODIFIERKEYS_LEFTALT
+			 || (modifierKeys & FootSwitch.MODIFIERKEYS_RIGHTALT) == FootSwitch.MODIFIERKEYS_RIGHTALT) {
 				if (modifier.Length > 0) {
 					modifier += "+";
 				}
 				modifier += string.Format("[{0}]", Localize.GetString("IDS_SpecialKey_Alt"));
 			}
-			if ((modifierKeys & 1 << 3) == (1 << 3)
-			 || (modifierKeys & 1 << 7) == (1 << 7)) {
+			if ((modifierKeys & FootSwitch.MODIFIERKEYS_LEFTGUI) == FootSwitch.MODIFIERKEYS_LEFTGUI
+			 || (modifierKeys & FootSwitch.MODIFIERKEYS_RIGHTGUI) == FootSwitch.MODIFIERKEYS_RIGHTGUI) {
 				if (modifier.Length > 0) {
 					modifier += "+";
 				}
@@ -2066,13 +2066,13 @@ namespace FTSWTool
 				int index = 0;
 				// Type 0 (long) is the third radio, type 1 (single) the first, type 2 (double) the
 				// second.
-				if (templateButton.shortCut.type == 0) {
+				if (templateButton.shortCut.type == FootSwitch.FS_ST_TYPE0) {
 					index = 2;
 				}
-				if (templateButton.shortCut.type == 1) {
+				if (templateButton.shortCut.type == FootSwitch.FS_ST_TYPE1) {
 					index = 0;
 				}
-				if (templateButton.shortCut.type == 2) {
+				if (templateButton.shortCut.type == FootSwitch.FS_ST_TYPE2) {
 					index = 1;
 				}
 				listViewRadioButtonPanel[i]!.CheckRadioButton(index);
@@ -2147,10 +2147,10 @@ namespace FTSWTool
 			int selectedIndex = -1;
 			// Bit 4 selects keyboard and exactly 8 selects vendor. Any other value leaves the box
 			// unchanged.
-			if ((templateDevice!.defaultUsbMode & 1 << 4) == (1 << 4)) {
+			if ((templateDevice!.defaultUsbMode & FootSwitch.USBMODE_HID_KEYBOARD) == FootSwitch.USBMODE_HID_KEYBOARD) {
 				selectedIndex = OPMODECOMBOINDEX_KEYBOARD;
 			}
-			if (templateDevice!.defaultUsbMode == 8) {
+			if (templateDevice!.defaultUsbMode == FootSwitch.USBMODE_HID_VENDOR) {
 				selectedIndex = OPMODECOMBOINDEX_VENDOR;
 			}
 			if (selectedIndex == -1) {
@@ -2331,28 +2331,28 @@ namespace FTSWTool
 					newShortCut.keyCodeList.Clear();
 				}
 				if (keys == Keys.LControlKey) {
-					newShortCut.modifierKeys |= 1 << 0;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_LEFTCTRL;
 				}
 				else if (keys == Keys.LShiftKey) {
-					newShortCut.modifierKeys |= 1 << 1;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_LEFTSHIFT;
 				}
 				else if (keys == Keys.LMenu) {
-					newShortCut.modifierKeys |= 1 << 2;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_LEFTALT;
 				}
 				else if (keys == Keys.LWin) {
-					newShortCut.modifierKeys |= 1 << 3;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_LEFTGUI;
 				}
 				else if (keys == Keys.RControlKey) {
-					newShortCut.modifierKeys |= 1 << 4;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_RIGHTCTRL;
 				}
 				else if (keys == Keys.RShiftKey) {
-					newShortCut.modifierKeys |= 1 << 5;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_RIGHTSHIFT;
 				}
 				else if (keys == Keys.RMenu) {
-					newShortCut.modifierKeys |= 1 << 6;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_RIGHTALT;
 				}
 				else if (keys == Keys.RWin) {
-					newShortCut.modifierKeys |= 1 << 7;
+					newShortCut.modifierKeys |= FootSwitch.MODIFIERKEYS_RIGHTGUI;
 				}
 				else {
 					// Keyboard and consumer codes are never mixed. A key from the other page
@@ -2368,9 +2368,9 @@ namespace FTSWTool
 						byte usageId = keyInfo.usageIds[0];
 						if (newShortCut.keyCodeList.Contains(usageId)) {
 							DebugLog.TraceDbg(string.Format("{0} Already set usageId {1}", funcName, usageId));
-							// A repeated key is ignored while editing, but on the test tab (index
-							// 1) it is still reported, so each press can be logged.
-							if (mainTabControl!.SelectedIndex == 1) {
+							// A repeated key is ignored while editing, but on the test tab it is
+							// still reported, so each press can be logged.
+							if (mainTabControl!.SelectedIndex == MAINTABINDEX_TEST) {
 								return true;
 							}
 							return false;
@@ -2378,7 +2378,7 @@ namespace FTSWTool
 						newShortCut.page = KeyInfo.HID_USAGE_PAGE_KEYBOARD;
 						// At most six keyboard keys are kept. Further keys are ignored but still
 						// count as accepted.
-						if (newShortCut.keyCodeList.Count < 6) {
+						if (newShortCut.keyCodeList.Count < FootSwitch.MAX_NUMOFKEYCODE) {
 							newShortCut.keyCodeList.Add(usageId);
 						}
 					}
@@ -2626,7 +2626,7 @@ namespace FTSWTool
 			this.ResetTransferButton();
 			this.ResetMessageLabel();
 			if (footSwitch != null && appMode == AppMode.Setting) {
-				opModeComboBox!.SelectedIndex = 1;
+				opModeComboBox!.SelectedIndex = OPMODECOMBOINDEX_KEYBOARD;
 				this.ResetSelectedTargetComboBoxItem();
 			}
 

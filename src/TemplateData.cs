@@ -14,7 +14,7 @@ namespace FTSWTool
     {
 #region Members
         public byte page = Constant.PAGE_KEY_BOARD_KEYPAD;
-        public byte type = 0x00;
+        public byte type = FootSwitch.FS_ST_TYPE0;
         public byte modifierKeys = 0x00;
         public List<byte> keyCodeList = new List<byte>();
 
@@ -72,7 +72,7 @@ namespace FTSWTool
         public void ClearTemplateShortCut()
         {
             page = Constant.PAGE_KEY_BOARD_KEYPAD;
-            type = 0x00;
+            type = FootSwitch.FS_ST_TYPE0;
             modifierKeys = 0x00;
             keyCodeList.Clear();
         }
@@ -130,7 +130,7 @@ namespace FTSWTool
 #region Members
         public String name = String.Empty;
         public List<TemplateButton> buttonList = new List<TemplateButton>();
-        public byte defaultUsbMode = 0x08;
+        public byte defaultUsbMode = FootSwitch.USBMODE_HID_VENDOR;
 
         /// <summary>
         /// Buttons are cloned one by one, so the copy shares no TemplateButton objects with the
@@ -396,7 +396,7 @@ namespace FTSWTool
                             {
                                 // At most six key codes are kept per shortcut, and further KeyCode
                                 // elements are ignored, matching the limit in SaveTemplate.
-                                if (tShortCut.keyCodeList.Count < 6)
+                                if (tShortCut.keyCodeList.Count < FootSwitch.MAX_NUMOFKEYCODE)
                                 {
                                     tShortCut.keyCodeList.Add(Byte.Parse(textReader.Value));
                                 }
@@ -550,7 +550,7 @@ namespace FTSWTool
                         {
                             // Only the first six key codes are written, the same limit
                             // LoadTemplate applies.
-                            if (k < 6)
+                            if (k < FootSwitch.MAX_NUMOFKEYCODE)
                             {
                                 textWriter.WriteStartElement(ELEMENT_KEYCODE);
                                 textWriter.WriteString(tShortCut.keyCodeList[k].ToString());

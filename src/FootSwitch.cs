@@ -714,8 +714,7 @@ namespace FTSWTool
                 return true;
             }
 
-            List<IntPtr> readHidList = null;
-            readHidList = hidController.CreateHidHandleList(MINOZA_VENDORID, productId);
+            List<IntPtr> readHidList = hidController.CreateHidHandleList(MINOZA_VENDORID, productId);
             if ((readHidList == null) || (readHidList.Count <= 0))
             {
                 DebugLog.TraceErr(string.Format("{0} Failed to create HID handle", subName));

@@ -104,9 +104,7 @@ namespace FTSWTool
     {
         byte[] sendBytes = new byte[length];
         Array.Copy(srcBuf, srcOffset, sendBytes, 0, length);
-        String result = String.Empty;
-        result = System.Text.Encoding.UTF8.GetString(sendBytes);
-        return result;
+        return System.Text.Encoding.UTF8.GetString(sendBytes);
     }
     
     /// <summary>
@@ -191,9 +189,7 @@ namespace FTSWTool
     /// </summary>
     private String GetCurrentHelpDirPath()
     {
-        String helpDirPath = String.Empty;
-
-        helpDirPath = Path.Combine(Application.StartupPath, this.HELPROOTDIRNAME);
+        String helpDirPath = Path.Combine(Application.StartupPath, this.HELPROOTDIRNAME);
         
         LanguageInfo info = GetCurrentLanguageInfo();
         if (info != null) {

@@ -1128,7 +1128,7 @@ namespace FTSWTool
 			// connected, and the previous press is cleared first.
 			if (mainTabControl!.SelectedIndex == MAINTABINDEX_TEST && footSwitch != null) {
 				editShortCut.ClearTemplateShortCut();
-				keyboardHook!.RegisterKeyboardHook(this.Handle, true);
+				keyboardHook.RegisterKeyboardHook(this.Handle, true);
 			}
 		}
 
@@ -1139,7 +1139,7 @@ namespace FTSWTool
 			// Losing activation commits any open row edit and releases the hook, so keys typed in
 			// other windows are not captured.
 			this.LeaveShortCutKeyListViewFocus();
-			keyboardHook!.UnregisterKeyboardHook();
+			keyboardHook.UnregisterKeyboardHook();
 		}
 
 		private void deviceComboBox_SelectedIndexChanged(object? sender, EventArgs e)
@@ -1204,12 +1204,12 @@ namespace FTSWTool
 			if (mainTabControl!.SelectedIndex == MAINTABINDEX_CONFIG) {
 				// On the configuration tab the hook is installed only while the shortcut list has
 				// focus; see shortCutKeyListView_Enter.
-				keyboardHook!.UnregisterKeyboardHook();
+				keyboardHook.UnregisterKeyboardHook();
 			}
 			else if (mainTabControl!.SelectedIndex == MAINTABINDEX_TEST) {
 				if (footSwitch != null) {
 					editShortCut.ClearTemplateShortCut();
-					keyboardHook!.RegisterKeyboardHook(this.Handle, true);
+					keyboardHook.RegisterKeyboardHook(this.Handle, true);
 				}
 			}
 			this.ResetTransferButton();
@@ -1248,7 +1248,7 @@ namespace FTSWTool
 				// Leaving the live-device entry with changes offers to write them to the pedal,
 				// not to save them to a file.
 				if (footSwitch != null && selectedTargetComboBox == Localize.GetString("IDS_Curret_Device")) {
-					if (!footSwitch.template!.EqualTemplate(template!)) {
+					if (!footSwitch.template.EqualTemplate(template!)) {
 						DialogResult result = MessageForm.Show(Localize.GetString("IDS_Message_TransferToFootSwitch"),
 							Localize.GetString("IDS_AppName_Title"),
 							MessageBoxButtons.YesNoCancel,
@@ -1272,7 +1272,7 @@ namespace FTSWTool
 							}
 							// Setting SelectedItem re-enters this handler. There the selection
 							// equals selectedTargetComboBox and nothing is reloaded.
-							targetComboBox.SelectedItem = (object)cancelItem;
+							targetComboBox.SelectedItem = cancelItem;
 							this.ResetSelectedTargetComboBoxItem();
 							return;
 						}
@@ -1296,7 +1296,7 @@ namespace FTSWTool
 							if (!targetComboBox.Items.Contains(cancelItem)) {
 								cancelItem += EDITEDMARK;
 							}
-							targetComboBox.SelectedItem = (object)cancelItem;
+							targetComboBox.SelectedItem = cancelItem;
 							this.ResetSelectedTargetComboBoxItem();
 							return;
 						}
@@ -1306,7 +1306,7 @@ namespace FTSWTool
 
 			string serialId = string.Empty;
 			if (this.SelectedCurrentFootSwitch()) {
-				serialId = footSwitch!.serialId!;
+				serialId = footSwitch!.serialId;
 			}
 			serialNumTextBox!.Text = serialId;
 
@@ -1391,7 +1391,7 @@ namespace FTSWTool
 			DebugLog.TraceDbg(string.Format("{0} {1}", funcName, shortCutKeyListView!.SelectedItems.Count));
 			// While the list has focus the hook is installed, so key presses become the row's
 			// shortcut instead of reaching the form.
-			keyboardHook!.RegisterKeyboardHook(this.Handle, false);
+			keyboardHook.RegisterKeyboardHook(this.Handle, false);
 			// An edit already open is kept: under Mono a click on another row of the focused list
 			// raises Enter again, and restarting would reload the row's stored keys over the typed
 			// ones.
@@ -1405,7 +1405,7 @@ namespace FTSWTool
 		{
 			string funcName = string.Format("({0}:{1})", className, MethodInfo.GetCurrentMethod()!.Name);
 			DebugLog.TraceDbg(funcName);
-			keyboardHook!.UnregisterKeyboardHook();
+			keyboardHook.UnregisterKeyboardHook();
 			this.StopShortCutKeyEdit();
 			this.ResetRadioButtonBackColorInShortCutKeyListView();
 		}
@@ -1657,8 +1657,7 @@ namespace FTSWTool
 			shortCutKeyListView!.Columns.Add(Localize.GetString("IDS_KeyAction_Long")); //longKeyColumn
 			// The shortcut column takes the width the fixed columns leave. For example, 480 - 30 -
 			// 80 - 3 * 55 = 205, less 5 for the scroll bar, gives 200.
-			int w = 0;
-			w = shortCutKeyListView!.Size.Width;
+			int w = shortCutKeyListView!.Size.Width;
 			shortCutKeyListView!.Columns[0].Width = LISTVIEWBUTTONWIDTH;
 			w -= shortCutKeyListView!.Columns[0].Width;
 			shortCutKeyListView!.Columns[1].Width = LISTVIEWPEDALWIDTH;
@@ -1734,11 +1733,11 @@ namespace FTSWTool
 			selectDeviceComboBox = true;
 			deviceComboBox!.Items.Clear();
 			if (footSwitch != null && appMode == AppMode.Setting) {
-				deviceComboBox!.Items.Add(footSwitch.deviceName!);
+				deviceComboBox!.Items.Add(footSwitch.deviceName);
 				deviceComboBox!.SelectedIndex = 0;
 			}
 			else {
-				List<string> list = footSwitchList!.GetSupportedDeviceList();
+				List<string> list = footSwitchList.GetSupportedDeviceList();
 				for (int ix = 0; ix < list.Count; ix++) {
 					deviceComboBox!.Items.Add(list[ix]);
 				}
@@ -1771,7 +1770,7 @@ namespace FTSWTool
 			if (footSwitch != null && appMode == AppMode.Setting) {
 				targetComboBox!.Items.Add(Localize.GetString("IDS_Curret_Device"));
 			}
-			List<string> list = templateList!.GetTemplateTitleList(deviceComboBox!.Text);
+			List<string> list = templateList.GetTemplateTitleList(deviceComboBox!.Text);
 			foreach (string item in list) {
 				targetComboBox!.Items.Add(item);
 			}
@@ -1965,12 +1964,12 @@ namespace FTSWTool
 			}
 			if (templateShortCut.page == KeyInfo.HID_USAGE_PAGE_KEYBOARD) {
 				foreach (byte usageId in templateShortCut.keyCodeList) {
-					KeyInfo? keyInfo = ShortCutKeyList.GetInstance()!.GetKeyInfo(usageId);
+					KeyInfo? keyInfo = ShortCutKeyList.GetInstance().GetKeyInfo(usageId);
 					if (keyInfo != null) {
 						if (shortCut.Length > 0) {
 							shortCut += "+";
 						}
-						shortCut += string.Format("[{0}]", ShortCutKeyList.GetInstance()!.GetKeyName(keyInfo.winKey));
+						shortCut += string.Format("[{0}]", ShortCutKeyList.GetInstance().GetKeyName(keyInfo.winKey));
 					}
 				}
 			}
@@ -1979,12 +1978,12 @@ namespace FTSWTool
 					// A consumer usage is kept as two bytes, low byte first. For example, [0x34,
 					// 0x12] becomes 0x1234.
 					short usageId = (short)(templateShortCut.keyCodeList[0] | templateShortCut.keyCodeList[1] << 8);
-					KeyInfo?  keyInfo = ShortCutKeyList.GetInstance()!.GetKeyInfo(usageId);
+					KeyInfo?  keyInfo = ShortCutKeyList.GetInstance().GetKeyInfo(usageId);
 					if (keyInfo != null) {
 						if (shortCut.Length > 0) {
 							shortCut += "+";
 						}
-						shortCut += string.Format("[{0}]", ShortCutKeyList.GetInstance()!.GetKeyName(keyInfo.winKey));
+						shortCut += string.Format("[{0}]", ShortCutKeyList.GetInstance().GetKeyName(keyInfo.winKey));
 					}
 				}
 			}
@@ -1996,7 +1995,6 @@ namespace FTSWTool
 		{
 			string downUp = string.Empty;
 			string sendState = string.Empty;
-			string shortCut = string.Empty;
 
 			// Prefixes the shortcut with a down or up marker. An empty shortcut gives an empty
 			// string, without the marker.
@@ -2006,7 +2004,7 @@ namespace FTSWTool
 			else {
 				sendState = Localize.GetString("IDS_SpecialKey_AllowUp");
 			}
-			shortCut = this.GetShortCutKeyString(templateShortCut);
+			string shortCut = this.GetShortCutKeyString(templateShortCut);
 			if (shortCut.Length > 0) {
 				downUp += sendState;
 				downUp += shortCut;
@@ -2051,10 +2049,8 @@ namespace FTSWTool
 
 			for (int i = 0; i < templateDevice!.buttonList.Count; i++) {
 				TemplateButton templateButton = templateDevice!.buttonList[i];
-				string pedal = string.Empty;
-				string shortCutKeyString = string.Empty;
-				pedal = this.GetPedalString(templateButton);
-				shortCutKeyString = this.GetShortCutKeyString(templateButton.shortCut);
+				string pedal = this.GetPedalString(templateButton);
+				string shortCutKeyString = this.GetShortCutKeyString(templateButton.shortCut);
 
 				string[] array = { "", pedal, shortCutKeyString, "", "", "" };
 				shortCutKeyListView!.Items.Add(new ListViewItem(array));
@@ -2112,8 +2108,7 @@ namespace FTSWTool
 				return;
 			}
 			TemplateButton templateButton = templateDevice!.buttonList[row];
-			string shortCutKeyString = string.Empty;
-			shortCutKeyString += this.GetShortCutKeyString(templateButton.shortCut);
+			string shortCutKeyString = this.GetShortCutKeyString(templateButton.shortCut);
 			shortCutKeyListView!.Items[row].SubItems[2].Text = shortCutKeyString;
 		}
 
@@ -2211,14 +2206,14 @@ namespace FTSWTool
 			}
 			if (appMode == AppMode.Setting && SelectedCurrentFootSwitch()) {
 				template = new Template();
-				template!.CopyTemplate(footSwitch!.template!);
+				template!.CopyTemplate(footSwitch!.template);
 			}
 			else {
 				string title = this.GetSelectedTargetComboBoxItem();
 				if (title.Length <= 0) {
 					return;
 				}
-				Template? savedTemplate = templateList!.GetTemplate(title);
+				Template? savedTemplate = templateList.GetTemplate(title);
 				if (savedTemplate == null) {
 					return;
 				}
@@ -2271,7 +2266,7 @@ namespace FTSWTool
 			TemplateButton templateButton = templateDevice!.buttonList[editListViewRow];
 			// The row's stored shortcut becomes the starting point, so further key presses add to
 			// it.
-			editShortCut.CopyTemplateShortCut(templateButton.shortCut!);
+			editShortCut.CopyTemplateShortCut(templateButton.shortCut);
 		}
 
 		private void SetEditInfoToTemplate()
@@ -2304,9 +2299,7 @@ namespace FTSWTool
 		{
 			string funcName = string.Format("({0}:{1})", className, MethodInfo.GetCurrentMethod()!.Name);
 			DebugLog.TraceDbg(String.Format("{0} 0x{1:X2} 0x{2:X2} 0x{3:X2}", funcName, keyState, (int)keys, scanCode));
-			KeyInfo? keyInfo = null;
-
-			keyInfo = ShortCutKeyList.GetInstance()!.GetKeyInfo(keys);
+			KeyInfo? keyInfo = ShortCutKeyList.GetInstance().GetKeyInfo(keys);
 			if (keyInfo == null) {
 				DebugLog.TraceDbg(string.Format("{0} Unknown key event", funcName));
 				return false;
@@ -2315,14 +2308,14 @@ namespace FTSWTool
 			// Keys whose table entry has a scan code are looked up again by the scan code sent
 			// with the hook message.
 			if (keyInfo!.scanCode != 0) {
-				keyInfo = ShortCutKeyList.GetInstance()!.GetKeyInfo(scanCode);
+				keyInfo = ShortCutKeyList.GetInstance().GetKeyInfo(scanCode);
 				if (keyInfo == null) {
 					DebugLog.TraceDbg(string.Format("{0} Unknown key event", funcName));
 					return false;
 				}
 			}
 			TemplateShortCut newShortCut = new TemplateShortCut();
-			newShortCut.CopyTemplateShortCut(editShortCut!);
+			newShortCut.CopyTemplateShortCut(editShortCut);
 			if (keyState == WM_KEYDOWN) {
 				// A modifier cannot be combined with a consumer key, so pressing one switches back
 				// to the keyboard page and drops the consumer code.
@@ -2506,10 +2499,10 @@ namespace FTSWTool
 				footSwitch.CloseFootSwitch();
 				footSwitch = null;
 			}
-			footSwitchList!.Reset();
+			footSwitchList.Reset();
 			// With more than one pedal connected, none is selected: all are initialised, and
 			// footSwitch stays null.
-			if (footSwitchList!.GetCount() > 1) {
+			if (footSwitchList.GetCount() > 1) {
 				MessageForm.Show(Localize.GetString("IDS_ErrMsg_DuplicateConnection"),
 					Localize.GetString("IDS_AppName_Title"),
 					MessageBoxButtons.OK,
@@ -2517,7 +2510,7 @@ namespace FTSWTool
 				footSwitchList.InitializeAllFootSwitch(this.Handle);
 			}
 			else {
-				footSwitch = footSwitchList!.GetCurrentFootSwitch();
+				footSwitch = footSwitchList.GetCurrentFootSwitch();
 			}
 			
 			if (footSwitch != null) {
@@ -2618,7 +2611,7 @@ namespace FTSWTool
 			
 			FloatingMsgForm.CloseFloatingMessage();
 			if (footSwitch != null && appMode == AppMode.Setting) {
-				this.ResetDeviceComboBox(footSwitch!.deviceName!);
+				this.ResetDeviceComboBox(footSwitch!.deviceName);
 			}
 			else {
 				this.ResetDeviceComboBox(Settings.GetInstance().lastSelectedDevice);
@@ -2667,10 +2660,10 @@ namespace FTSWTool
 			}
 			if (activeKeyboardHook) {
 				editShortCut.ClearTemplateShortCut();
-				keyboardHook!.RegisterKeyboardHook(this.Handle, mainTabControl.SelectedIndex == MAINTABINDEX_TEST);
+				keyboardHook.RegisterKeyboardHook(this.Handle, mainTabControl.SelectedIndex == MAINTABINDEX_TEST);
 			}
 			else {
-				keyboardHook!.UnregisterKeyboardHook();
+				keyboardHook.UnregisterKeyboardHook();
 			}
 
 			deviceChanged = false;
@@ -2738,16 +2731,15 @@ namespace FTSWTool
 				DebugLog.TraceErr(string.Format("{0} No footswitch", funcName));
 				return false;
 			}
-			TemplateDevice? templateDevice = null;
-			templateDevice = template!.GetTemplateDevice(footSwitch!.deviceName!);
+			TemplateDevice? templateDevice = template!.GetTemplateDevice(footSwitch!.deviceName);
 			if (templateDevice == null) {
 				DebugLog.TraceErr(string.Format("{0} Not found TemplateDevice", funcName));
 				return false;
 			}
 			// The pedal's template holds a single device, at index 0.
 			TemplateDevice oldTemplateDevice = new TemplateDevice();
-			oldTemplateDevice.CopyTemplateDevice(footSwitch.template!.deviceList[0]);
-			footSwitch.template!.deviceList[0].CopyTemplateDevice(templateDevice!);
+			oldTemplateDevice.CopyTemplateDevice(footSwitch.template.deviceList[0]);
+			footSwitch.template.deviceList[0].CopyTemplateDevice(templateDevice!);
 			bool written = true;
 			if (!footSwitch.WriteShortCutKey()) {
 				DebugLog.TraceErr(string.Format("{0} Failed to write shortcut key", funcName));
@@ -2758,7 +2750,7 @@ namespace FTSWTool
 				written = false;
 			}
 			if (!written) {
-				footSwitch.template!.deviceList[0].CopyTemplateDevice(oldTemplateDevice);
+				footSwitch.template.deviceList[0].CopyTemplateDevice(oldTemplateDevice);
 				return false;
 			}
 			// The pedal now matches the working template, so the edited mark is recalculated.
@@ -2786,16 +2778,15 @@ namespace FTSWTool
 			DebugLog.TraceDbg(funcName);
 			this.LeaveShortCutKeyListViewFocus();
 			string newTitle = string.Empty;
-			string result = string.Empty;
 			while (true) {
 				using (SaveFileDialog sfd = new SaveFileDialog()) {
-					sfd.InitialDirectory = templateList!.GetTemplateDirPath();
+					sfd.InitialDirectory = templateList.GetTemplateDirPath();
 					sfd.Filter = Localize.GetString("IDS_Template_File") + "|*.xml";
 					// Overwriting is confirmed below against the template list rather than against
 					// files on disk.
 					sfd.OverwritePrompt = false;
 					if (sfd.ShowDialog() != DialogResult.OK) {
-						return result;
+						return string.Empty;
 					}
 					newTitle = Path.GetFileNameWithoutExtension(sfd.FileName);
 				}
@@ -2803,7 +2794,7 @@ namespace FTSWTool
 				if (templateList.DisableSetTemplateTitle(newTitle)) {
 					DebugLog.TraceErr(string.Format("{0} Disable set template title {1}", funcName, newTitle));
 				}
-				else if (templateList!.ContainTemplateTitle(newTitle)) {
+				else if (templateList.ContainTemplateTitle(newTitle)) {
 					DialogResult dlgResult = MessageForm.Show(string.Format(Localize.GetString("IDS_Message_CheckOverwriteFile"), newTitle),
 						Localize.GetString("IDS_AppName_Title"),
 						MessageBoxButtons.YesNo,
@@ -2817,8 +2808,7 @@ namespace FTSWTool
 					break;
 				}
 			}
-			result = newTitle;
-			return result;
+			return newTitle;
 		}
 
 		private bool AddNewTemplate(Template newTemplate)
@@ -2827,7 +2817,7 @@ namespace FTSWTool
 			DebugLog.TraceDbg(funcName);
 			// Copies made from the default template or from the pedal must not inherit the default
 			// flag, or they could not be deleted.
-			newTemplate!.isDefault = false;
+			newTemplate.isDefault = false;
 			string title = this.GetNewTemplateTitle();
 			if (title.Length <= 0) {
 				DebugLog.TraceErr(string.Format("{0} Canceled to get new template title", funcName));
@@ -2835,8 +2825,8 @@ namespace FTSWTool
 			}
 			// Overwriting was confirmed in GetNewTemplateTitle, so any template with the same
 			// title is removed before the new one is added.
-			templateList!.RemoveTemplate(title);
-			if (!templateList!.AddTemplate(newTemplate, title)) {
+			templateList.RemoveTemplate(title);
+			if (!templateList.AddTemplate(newTemplate, title)) {
 				DebugLog.TraceErr(string.Format("{0} Failed to add template", funcName));
 				return false;
 			}
@@ -2850,8 +2840,8 @@ namespace FTSWTool
 			DebugLog.TraceDbg(funcName);
 			Template newTemplate = new Template();
 			// A new template starts from the default settings for every device.
-			newTemplate!.CopyTemplate(templateList.GetDefaultTemplate()!);
-			newTemplate!.currentDevice = deviceComboBox!.Text;
+			newTemplate.CopyTemplate(templateList.GetDefaultTemplate());
+			newTemplate.currentDevice = deviceComboBox!.Text;
 			if (!this.AddNewTemplate(newTemplate)) {
 				DebugLog.TraceErr(string.Format("{0} Failed to add new template", funcName));
 				return false;
@@ -2871,16 +2861,15 @@ namespace FTSWTool
 					return false;
 				}
 				Template loadTemplate = new Template();
-				loadTemplate!.filePath = ofd.FileName;
-				if (!loadTemplate!.LoadTemplate()) {
+				loadTemplate.filePath = ofd.FileName;
+				if (!loadTemplate.LoadTemplate()) {
 					DebugLog.TraceErr(string.Format("{0} Invalid template file", funcName));
 					return false;
 				}
 				// Only devices also present in the working template are taken from the file. The
 				// selected title stays the same, so the loaded settings show as unsaved edits.
 				foreach (TemplateDevice loadTemplateDevice in loadTemplate.deviceList) {
-					TemplateDevice? templateDevice = null;
-					templateDevice = template!.GetTemplateDevice(loadTemplateDevice.name);
+					TemplateDevice? templateDevice = template!.GetTemplateDevice(loadTemplateDevice.name);
 					if (templateDevice == null) {
 						continue;
 					}
@@ -2914,7 +2903,7 @@ namespace FTSWTool
 			}
 			else {
 				this.LeaveShortCutKeyListViewFocus();
-				if (!templateList!.OverWriteTemplate(template!)) {
+				if (!templateList.OverWriteTemplate(template!)) {
 					DebugLog.TraceErr(string.Format("{0} Failed to overwrite template", funcName));
 					return false;
 				}
@@ -2939,20 +2928,19 @@ namespace FTSWTool
 			// Saving the live pedal starts from the default template and fills in only the
 			// connected device from the pedal's settings.
 			if (this.SelectedCurrentFootSwitch()) {
-				newTemplate!.CopyTemplate(templateList.GetDefaultTemplate()!);
-				TemplateDevice? templateDevice = null;
-				templateDevice = newTemplate!.GetTemplateDevice(footSwitch!.deviceName!);
+				newTemplate.CopyTemplate(templateList.GetDefaultTemplate());
+				TemplateDevice? templateDevice = newTemplate.GetTemplateDevice(footSwitch!.deviceName);
 				if (templateDevice == null) {
 					DebugLog.TraceErr(string.Format("{0} No templateDevice", funcName));
 					saveTemplateAs = false;
 					return result;
 				}
-				templateDevice!.CopyTemplateDevice(footSwitch!.template!.deviceList[0]);
+				templateDevice!.CopyTemplateDevice(footSwitch!.template.deviceList[0]);
 			}
 			else {
-				newTemplate!.CopyTemplate(template!);
+				newTemplate.CopyTemplate(template!);
 			}
-			newTemplate!.currentDevice = Settings.GetInstance().lastSelectedDevice;
+			newTemplate.currentDevice = Settings.GetInstance().lastSelectedDevice;
 			if (!this.AddNewTemplate(newTemplate)) {
 				DebugLog.TraceErr(string.Format("{0} Failed to add new template", funcName));
 			}
@@ -2975,7 +2963,7 @@ namespace FTSWTool
 				DebugLog.TraceErr(string.Format("{0} No footswitch", funcName));
 				return;
 			}
-			TemplateDevice? templateDevice = footSwitch.template!.GetTemplateDevice(deviceComboBox!.Text);
+			TemplateDevice? templateDevice = footSwitch.template.GetTemplateDevice(deviceComboBox!.Text);
 			if (templateDevice == null) {
 				DebugLog.TraceErr(string.Format("{0} Not found device template", funcName));
 				return;
@@ -3003,10 +2991,9 @@ namespace FTSWTool
 				return;
 			}
 			string strMsg = string.Empty;
-			string timeStamp = string.Empty;
 			// Timestamp to hundredths of a second. After appending, the caret moves to the end so
 			// the box scrolls to the newest line.
-			timeStamp = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff");
+			string timeStamp = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ff");
 			strMsg += timeStamp;
 			strMsg += ": ";
 			strMsg += logMsg;
@@ -3039,7 +3026,7 @@ namespace FTSWTool
 			DebugLog.TraceDbg(funcName);
 			this.LeaveShortCutKeyListViewFocus();
 			if (appMode == AppMode.Setting && SelectedCurrentFootSwitch()) {
-				if (!footSwitch!.template!.EqualTemplate(template!)) {
+				if (!footSwitch!.template.EqualTemplate(template!)) {
 					DialogResult transferResult = MessageForm.Show(Localize.GetString("IDS_Message_TransferToFootSwitch"),
 						Localize.GetString("IDS_AppName_Title"),
 						MessageBoxButtons.YesNoCancel,
@@ -3081,12 +3068,10 @@ namespace FTSWTool
 
 		private void ShowFloatingMessage(string msg, int interval)
 		{
-			System.Drawing.Point p;
-			System.Drawing.Point loc = this.Location;
 			// Centre of the form in screen coordinates. The floating message is placed relative to
 			// this point.
-			p = new Point(loc.X + (this.Size.Width) / 2, this.Location.Y + (this.Size.Height) / 2);
-			FloatingMsgForm.ShowFloatingMessage(msg, MessageBoxIcon.Information, interval, p);
+			Point center = new Point(this.Location.X + this.Size.Width / 2, this.Location.Y + this.Size.Height / 2);
+			FloatingMsgForm.ShowFloatingMessage(msg, MessageBoxIcon.Information, interval, center);
 		}
 
 		/// <summary>
@@ -3101,7 +3086,7 @@ namespace FTSWTool
 			Template? savedTemplate = null;
 			Template? currentTemplate = null;
 			if (appMode == AppMode.Setting && this.SelectedCurrentFootSwitch()) {
-				savedTemplate = footSwitch!.template!;
+				savedTemplate = footSwitch!.template;
 				currentTemplate = template!;
 			}
 			else {
@@ -3116,7 +3101,7 @@ namespace FTSWTool
 			// still being captured. The row keeps its type, as in SetEditInfoToTemplate.
 			if (editListViewRow >= 0) {
 				Template tmpTemplate = new Template();
-				tmpTemplate!.CopyTemplate(currentTemplate!);
+				tmpTemplate.CopyTemplate(currentTemplate!);
 				TemplateDevice? templateDevice = tmpTemplate.GetTemplateDevice(deviceComboBox!.Text);
 				if (templateDevice != null && templateDevice.buttonList.Count > editListViewRow) {
 					TemplateButton templateButton = templateDevice.buttonList[editListViewRow];

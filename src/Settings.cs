@@ -87,8 +87,7 @@ namespace FTSWTool
             {
                 while (textReader.Read())
                 {
-                    XmlNodeType nType = textReader.NodeType;
-                    switch (nType)
+                    switch (textReader.NodeType)
                     {
                         case XmlNodeType.Element:
                             // The flag is set before the attributes are scanned so that version on

@@ -290,8 +290,7 @@ namespace FTSWTool
 
             if (!File.Exists(filePath))
             {
-                result = false;
-                return result;
+                return false;
             }
 
             bool bFileTemplate = false;
@@ -311,8 +310,7 @@ namespace FTSWTool
             {
                 while (textReader.Read())
                 {
-                    XmlNodeType nType = textReader.NodeType;
-                    switch (nType)
+                    switch (textReader.NodeType)
                     {
                         case XmlNodeType.Element:
                             if (textReader.Name == ELEMENT_TEMPLATE)
@@ -482,8 +480,7 @@ namespace FTSWTool
             // version or a supported device.
             if (version.Length <= 0 || deviceList.Count <= 0)
             {
-                result = false;
-                return result;
+                return false;
             }
             // Sorting by name makes list order independent of the order of devices in the file.
             // CompareTo follows the current culture.
@@ -504,8 +501,7 @@ namespace FTSWTool
 
             if (isDefault)
             {
-                result = false;
-                return result;
+                return false;
             }
 
             StringWriter stringWriter = new StringWriter();

@@ -164,8 +164,7 @@ namespace FTSWTool
         public string GetTemplateDirPath()
         {
             // Built from Application.StartupPath, so the templates live next to the executable.
-            string templateDirPath = Path.Combine(Application.StartupPath, TEMPLATE_DIRNAME);
-            return templateDirPath;
+            return Path.Combine(Application.StartupPath, TEMPLATE_DIRNAME);
         }
 
         /// <summary>

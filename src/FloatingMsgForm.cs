@@ -50,16 +50,16 @@ namespace FTSWTool
             // The bitmap matches the 32x32 picture box. Any icon other than Exclamation or
             // Information leaves it blank.
             Bitmap bitmap = new Bitmap(this.iconPictureBox.Width, this.iconPictureBox.Height);
-            Graphics g_bitmapIcon = Graphics.FromImage(bitmap);
+            Graphics graphics = Graphics.FromImage(bitmap);
             if (icon == MessageBoxIcon.Exclamation)
             {
-                g_bitmapIcon.DrawIcon(SystemIcons.Exclamation, 0, 0);
+                graphics.DrawIcon(SystemIcons.Exclamation, 0, 0);
             }
             else if (icon == MessageBoxIcon.Information)
             {
-                g_bitmapIcon.DrawIcon(SystemIcons.Information, 0, 0);
+                graphics.DrawIcon(SystemIcons.Information, 0, 0);
             }
-            g_bitmapIcon.Dispose();
+            graphics.Dispose();
 
             this.iconPictureBox.Image = bitmap;
 

@@ -98,13 +98,13 @@ namespace FTSWTool
         /// </summary>
         public List<string> GetSupportedDeviceList()
         {
-            List<string> temp = new List<string>();
+            List<string> deviceNameList = new List<string>();
 
-            temp.Add(FootSwitch.DEVICENAME_RS27H);
-            temp.Add(FootSwitch.DEVICENAME_RS28H);
-            temp.Add(FootSwitch.DEVICENAME_RS31H);
+            deviceNameList.Add(FootSwitch.DEVICENAME_RS27H);
+            deviceNameList.Add(FootSwitch.DEVICENAME_RS28H);
+            deviceNameList.Add(FootSwitch.DEVICENAME_RS31H);
 
-            return temp;
+            return deviceNameList;
         }
 
         /// <summary>

@@ -102,9 +102,9 @@ namespace FTSWTool
     /// </summary>
     private String GetUTF8StringFromBuffer(byte[] srcBuf, long srcOffset, long length)
     {
-        byte[] sendBytes = new byte[length];
-        Array.Copy(srcBuf, srcOffset, sendBytes, 0, length);
-        return System.Text.Encoding.UTF8.GetString(sendBytes);
+        byte[] bytes = new byte[length];
+        Array.Copy(srcBuf, srcOffset, bytes, 0, length);
+        return System.Text.Encoding.UTF8.GetString(bytes);
     }
     
     /// <summary>
@@ -235,8 +235,8 @@ namespace FTSWTool
       int sameLineColumnNo;
       int readLine;
       int columnNo;
-      String readString;
-      String readString2;
+      String keyString;
+      String valueString;
       Dictionary<String, String> dic;
 
       offset = 0;
@@ -245,8 +245,8 @@ namespace FTSWTool
       sameLineColumnNo= 0;
       readLine = 0;
       columnNo = langInfo.columnNo;
-      readString = String.Empty;
-      readString2 = String.Empty;
+      keyString = String.Empty;
+      valueString = String.Empty;
       dic = new Dictionary<String, String>();
 
       // Walks the table one cell at a time. Cells end with a tab, and rows end with CR LF. Each
@@ -268,28 +268,28 @@ namespace FTSWTool
           // Cell 0 of each row is the key. Column 1 is not read for any language, which is why JPN
           // sits at 2.
           if (sameLineColumnNo == 0) {
-            readString = GetUTF8StringFromBuffer(localizeStrings, copyOffset, sameLineLen);
+            keyString = GetUTF8StringFromBuffer(localizeStrings, copyOffset, sameLineLen);
           }
 
           if (sameLineColumnNo == columnNo) {
             // Rows with an empty key, or an empty cell in this language's column, are skipped.
             // Such strings later come back as "(NG)".
-            if (readString.Length > 0) {
-              readString2 = GetUTF8StringFromBuffer(localizeStrings, copyOffset, sameLineLen);
-              if (readString2.Length > 0) {
+            if (keyString.Length > 0) {
+              valueString = GetUTF8StringFromBuffer(localizeStrings, copyOffset, sameLineLen);
+              if (valueString.Length > 0) {
                 // A literal backslash-n in the table becomes a real line break. For example,
                 // `Save\nfailed` becomes two lines.
-                readString2 = readString2.Replace(@"\n", Environment.NewLine);
+                valueString = valueString.Replace(@"\n", Environment.NewLine);
 
                 // `%@` placeholders become `{0}` so callers can pass the text to String.Format.
-                readString2 = readString2.Replace(@"%@", @"{0}");
+                valueString = valueString.Replace(@"%@", @"{0}");
 
                 // Trimming runs after the replacements. It removes double quotes only at the ends,
                 // so `"Hello"` becomes `Hello`.
-                readString2 = readString2.Trim(new Char[]{'"'});
+                valueString = valueString.Trim(new Char[]{'"'});
 
                 // A key that appears twice throws ArgumentException from Add.
-                dic.Add(readString, readString2);
+                dic.Add(keyString, valueString);
               }
             }
           }
@@ -306,8 +306,8 @@ namespace FTSWTool
           
           sameLineColumnNo = 0;
           readLine++;
-          readString = String.Empty;
-          readString2 = String.Empty;
+          keyString = String.Empty;
+          valueString = String.Empty;
 
           if ((readLine >= 2) && (columnNo == 0)) {
             DebugLog.TraceErr(String.Format("{0} Not found this language Id, {1}", methodName, languageId));

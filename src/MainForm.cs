@@ -1657,18 +1657,18 @@ namespace FTSWTool
 			shortCutKeyListView!.Columns.Add(Localize.GetString("IDS_KeyAction_Long")); //longKeyColumn
 			// The shortcut column takes the width the fixed columns leave. For example, 480 - 30 -
 			// 80 - 3 * 55 = 205, less 5 for the scroll bar, gives 200.
-			int w = shortCutKeyListView!.Size.Width;
+			int shortCutColumnWidth = shortCutKeyListView!.Size.Width;
 			shortCutKeyListView!.Columns[0].Width = LISTVIEWBUTTONWIDTH;
-			w -= shortCutKeyListView!.Columns[0].Width;
+			shortCutColumnWidth -= shortCutKeyListView!.Columns[0].Width;
 			shortCutKeyListView!.Columns[1].Width = LISTVIEWPEDALWIDTH;
-			w -= shortCutKeyListView!.Columns[1].Width;
+			shortCutColumnWidth -= shortCutKeyListView!.Columns[1].Width;
 			shortCutKeyListView!.Columns[3].Width = LISTVIEWRADIOBUTTONWIDTH;
-			w -= shortCutKeyListView!.Columns[3].Width;
+			shortCutColumnWidth -= shortCutKeyListView!.Columns[3].Width;
 			shortCutKeyListView!.Columns[4].Width = LISTVIEWRADIOBUTTONWIDTH;
-			w -= shortCutKeyListView!.Columns[4].Width;
+			shortCutColumnWidth -= shortCutKeyListView!.Columns[4].Width;
 			shortCutKeyListView!.Columns[5].Width = LISTVIEWRADIOBUTTONWIDTH;
-			w -= shortCutKeyListView!.Columns[5].Width;
-			shortCutKeyListView!.Columns[2].Width = w - 5; //Scroll width
+			shortCutColumnWidth -= shortCutKeyListView!.Columns[5].Width;
+			shortCutKeyListView!.Columns[2].Width = shortCutColumnWidth - 5; //Scroll width
 
 			for (int i = 0; i < listViewRadioButtonPanel.Length; i++) {
 				listViewRadioButtonPanel[i] = null;
@@ -2052,8 +2052,8 @@ namespace FTSWTool
 				string pedal = this.GetPedalString(templateButton);
 				string shortCutKeyString = this.GetShortCutKeyString(templateButton.shortCut);
 
-				string[] array = { "", pedal, shortCutKeyString, "", "", "" };
-				shortCutKeyListView!.Items.Add(new ListViewItem(array));
+				string[] subItems = { "", pedal, shortCutKeyString, "", "", "" };
+				shortCutKeyListView!.Items.Add(new ListViewItem(subItems));
 				// The Tag marks the shortcut cell so the MouseMove tooltip can find it.
 				shortCutKeyListView!.Items[i].SubItems[2].Tag = Localize.GetString("IDS_Shortcut");
 

@@ -51,14 +51,14 @@ namespace FTSWTool
 
             if (!File.Exists(defaultTemplatePath))
             {
-                byte[] defalutTemplateData = Properties.Resources.DefaultTemplate;
+                byte[] defaultTemplateData = Properties.Resources.DefaultTemplate;
 
                 // FileMode.Create would truncate an existing file, but this is reached only when
                 // none exists.
                 FileStream fs = new FileStream(defaultTemplatePath, FileMode.Create, FileAccess.Write);
                 try
                 {
-                    fs.Write(defalutTemplateData, 0, defalutTemplateData.Length);
+                    fs.Write(defaultTemplateData, 0, defaultTemplateData.Length);
                 }
                 catch (Exception e)
                 {
@@ -205,16 +205,16 @@ namespace FTSWTool
         /// </summary>
         public List<string> GetTemplateTitleList(string currentDevice)
         {
-            List<string> temp = new List<string>();
-            temp.Add(defaultTemplate.GetTitle());
+            List<string> titleList = new List<string>();
+            titleList.Add(defaultTemplate.GetTitle());
             for (int i = 0; i < templateList.Count; ++i)
             {
                 if (templateList[i].currentDevice == currentDevice)
                 {
-                    temp.Add(templateList[i].GetTitle());
+                    titleList.Add(templateList[i].GetTitle());
                 }
             }
-            return temp;
+            return titleList;
         }
 
         /// <summary>
